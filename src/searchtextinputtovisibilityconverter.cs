@@ -1,0 +1,32 @@
+using System;
+using System.Windows;
+using System.Windows.Data;
+
+namespace iExplorer
+{
+    internal class SearchTextInputToVisibilityConverter : IMultiValueConverter
+    {
+        // Token: 0x0600062D RID: 1581 RVA: 0x0002B64C File Offset: 0x0002984C
+        public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            // Expects at least two values. Any that is not a bool, such as an unset binding, skips
+            // the test and leaves the element Visible.
+            if (values[0] is bool && values[1] is bool)
+            {
+                bool searchEnabled = (bool)values[0] == false;
+                bool textIsEmpty = (bool)values[1] == true;
+                // Collapsed when values[0] is false or values[1] is true.
+                if (textIsEmpty || searchEnabled)
+                {
+                    return Visibility.Collapsed;
+                }
+            }
+            return Visibility.Visible;
+        }
+
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
+        {
+            throw new NotSupportedException();
+        }
+    }
+}
