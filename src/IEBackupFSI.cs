@@ -115,7 +115,7 @@ namespace iExplorer
             IEMainWindow.InvokeOnActiveOrNow(false, delegate
             {
                 MPDeviceBackup.DeviceBackupState backupState = backup.DoesiTunesBackupExist();
-                if (backupState == MPDeviceBackup.DeviceBackupState.NotExists)
+                if (backupState == MPDeviceBackup.DeviceBackupState.NoneOrICloud)
                 {
                     // With no device to back up from and no data on disk, nothing is queued.
                     if (this.BackupRootFSI.Device == null)

@@ -57,7 +57,7 @@ namespace iExplorer
 			
 			lock(_children)
 			{
-				ClearChildren();
+				ClearChildren_ThreadSafe();
 			}
 
 			// If this returns null, the children stay cleared but the status still ends as Loaded,
@@ -124,7 +124,7 @@ namespace iExplorer
 
 		public override void RefreshChildren()
 		{
-			if (_childrenAreLoaded == IEFSIChildrenLoadingStatus.Unloaded)
+			if (_childrenAreLoaded == IEFSIChildrenLoadingStatus.NotLoaded)
 			{
 				_childrenAreLoaded = IEFSIChildrenLoadingStatus.Loading;
 				LoadChildrenThreadStart();

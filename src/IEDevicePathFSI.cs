@@ -323,8 +323,8 @@ namespace iExplorer {
 		public override bool ShouldDelete {
 			get {
 
-				// In the "/" service, the root and these media folders are never deleted.
-				if (this._idPathInfo.Service == "/") {
+				// In the media service, the root and these media folders are never deleted.
+				if (this._idPathInfo.Service == "com.apple.afc") {
 					switch (this.FullPath) {
 						case "/":
 						case "/DCIM":

@@ -4,6 +4,7 @@ using System.IO;
 using iExplorer.Actions;
 using System.Threading;
 using MPCrashReporter;
+using iExplorer.Interops;
 
 namespace iExplorer
 {

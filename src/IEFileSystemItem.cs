@@ -56,6 +56,21 @@ namespace iExplorer
         protected ulong? _num_fileLength = null;
 
         private object loadingLocker = new object();
+
+        public enum IESpecialIconStatus
+        {
+            Unknown,
+            Loading,
+            Loaded,
+            NotAvailable
+        }
+
+        public enum IEFSIChildrenLoadingStatus
+        {
+            NotLoaded,
+            Loading,
+            Loaded
+        }
 		
         /// <summary>
         /// Empty or null relativePath leaves _relativePath null. FullPath then returns null, and
@@ -1570,12 +1585,12 @@ namespace iExplorer
                 // Load the image if we haven't already
                 try
                 {
-                    // Order matters here. A thumbnail is queued while the status is NotLoadedYet.
+                    // Order matters here. A thumbnail is queued while the status is Unknown.
                     // The special image is only built once the status is Loaded. Everything else
                     // falls through to the fallback, extension or folder icon, so the first call
                     // returns a generic icon while the thumbnail is still pending.
                     IEFileSystemItem fsi = this;
-                    if (fsi.SpecialIconStatus == IESpecialIconStatus.NotLoadedYet)
+                    if (fsi.SpecialIconStatus == IESpecialIconStatus.Unknown)
                     {
                         IEThumbnailCacheManager.AddFSIToQueue(fsi);
                     }

@@ -16,7 +16,7 @@ using IEExplorerViewMode = iExplorer.Utilities.MPUtilities.IEExplorerViewMode;
 namespace iExplorer
 {
     // Token: 0x0200005F RID: 95
-    internal class IEMainControl : UserControl, IComponentConnector
+    internal partial class IEMainControl : UserControl
     {
         // Token: 0x06000631 RID: 1585 RVA: 0x0002B6C0 File Offset: 0x000298C0
         public IEMainControl(IEMainWindow parentWin)
@@ -254,96 +254,6 @@ namespace iExplorer
             }));
         }
 
-        // Token: 0x060006B6 RID: 1718 RVA: 0x0002E78B File Offset: 0x0002C98B
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (this._contentLoaded)
-            {
-                return;
-            }
-            this._contentLoaded = true;
-            var resourceLocator = new Uri("/iBrowse;component/main%20window/iemaincontrol.xaml", UriKind.Relative);
-            Application.LoadComponent(this, resourceLocator);
-        }
-
-        // Token: 0x060006B7 RID: 1719 RVA: 0x0002E809 File Offset: 0x0002CA09
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        internal Delegate _CreateDelegate(Type delegateType, string handler)
-        {
-            return Delegate.CreateDelegate(delegateType, this, handler);
-        }
-
-        // Token: 0x060006B8 RID: 1720 RVA: 0x0002E814 File Offset: 0x0002CA14
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [DebuggerNonUserCode]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    this.btn_Back = (System.Windows.Controls.Button)target;
-                    this.btn_Back.Click += this.btn_Back_Click;
-                    return;
-                case 2:
-                    this.btn_Forward = (System.Windows.Controls.Button)target;
-                    this.btn_Forward.Click += this.btn_Forward_Click;
-                    return;
-                case 3:
-                    this.btn_ViewModeMenu = (System.Windows.Controls.Button)target;
-                    this.btn_ViewModeMenu.Click += this.btn_ViewModeMenu_Click;
-                    return;
-                case 4:
-                    this.img_ViewMode = (System.Windows.Controls.Image)target;
-                    return;
-                case 5:
-                    this.canvas1 = (System.Windows.Controls.Label)target;
-                    return;
-                case 6:
-                    this.tb_EmptySearchString = (System.Windows.Controls.TextBlock)target;
-                    return;
-                case 7:
-                    this.tb_Search = (System.Windows.Controls.TextBox)target;
-                    this.tb_Search.GotFocus += this.tb_Search_GotFocus;
-                    this.tb_Search.KeyDown += this.BeginSearch;
-                    this.tb_Search.LostFocus += this.tb_Search_LostFocus;
-                    this.tb_Search.TextChanged += this.tb_Search_TextChanged;
-                    this.tb_Search.PreviewMouseDown += this.tb_Search_PreviewMouseDown;
-                    return;
-                case 8:
-                    this.btn_SearchImage = (System.Windows.Controls.Button)target;
-                    this.btn_SearchImage.Click += this.btn_SearchImage_Click;
-                    return;
-                case 9:
-                    this.img_SearchImage = (System.Windows.Controls.Image)target;
-                    return;
-                case 10:
-                    this.pathControl = (IEPathControl)target;
-                    return;
-                case 11:
-                    this.grd_MainViewArea = (System.Windows.Controls.Grid)target;
-                    return;
-                case 12:
-                    this.centerViewArea = (System.Windows.Controls.Grid)target;
-                    return;
-                case 13:
-                    this.PreviewSplitter = (System.Windows.Controls.GridSplitter)target;
-                    return;
-                case 14:
-                    this.previewGrid = (System.Windows.Controls.Grid)target;
-                    return;
-                case 15:
-                    this.previewControl = (IEPreviewControl)target;
-                    return;
-                default:
-                    this._contentLoaded = true;
-                    return;
-            }
-        }
-
         // Token: 0x04000236 RID: 566
         public readonly IEMainWindow ParentWindow;
 
@@ -361,23 +271,5 @@ namespace iExplorer
 
         // Token: 0x0400024E RID: 590
         private MPProgressHUDPanel _loadingUIElement;
-
-        internal System.Windows.Controls.Button btn_Back;
-        internal System.Windows.Controls.Button btn_Forward;
-        internal System.Windows.Controls.Button btn_ViewModeMenu;
-        internal System.Windows.Controls.Image img_ViewMode;
-        internal System.Windows.Controls.Label canvas1;
-        internal System.Windows.Controls.TextBlock tb_EmptySearchString;
-        internal System.Windows.Controls.TextBox tb_Search;
-        internal System.Windows.Controls.Button btn_SearchImage;
-        internal System.Windows.Controls.Image img_SearchImage;
-        internal IEPathControl pathControl;
-        internal System.Windows.Controls.Grid grd_MainViewArea;
-        internal System.Windows.Controls.Grid centerViewArea;
-        internal System.Windows.Controls.GridSplitter PreviewSplitter;
-        internal System.Windows.Controls.Grid previewGrid;
-        internal IEPreviewControl previewControl;
-
-        private bool _contentLoaded;
     }
 }

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Timers;
 using Threading = System.Threading;
 using MPCrashReporter;
+using static iExplorer.IEFileSystemItem;
 
 
 namespace iExplorer
@@ -135,7 +136,7 @@ namespace iExplorer
 
                     if (fsi != null)
                     {
-                        if (fsi._childrenAreLoaded == IEFSIChildrenLoadingStatus.Unloaded)
+                        if (fsi._childrenAreLoaded == IEFSIChildrenLoadingStatus.NotLoaded)
                             fsi.LoadChildrenIfNeeded();
 
                         // A forwarding item is swapped for its target, and the bar's path is
@@ -201,7 +202,7 @@ namespace iExplorer
                 
                 if (fsi.Children == null || fsi.Children.Count == 0)
                 {
-                    if (fsi._childrenAreLoaded == IEFSIChildrenLoadingStatus.Unloaded)
+                    if (fsi._childrenAreLoaded == IEFSIChildrenLoadingStatus.NotLoaded)
                     {
                         fsi.RefreshChildren();
                     }

@@ -3,12 +3,12 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Windows;
 using IDeviceLibrary;
-using iExplorer.Metadata;
 using System.Windows.Controls;
 using iExplorer.File_System_Item;
 using iExplorer.Utilities;
 using MPCrashReporter;
 using System.Threading;
+using static iExplorer.IEFileSystemItem;
 
 
 namespace iExplorer

@@ -13,7 +13,7 @@ namespace iExplorer
     /// <summary>
     /// Interaction logic for ChangeViewTypeControl.xaml
     /// </summary>
-    internal class ChangeViewTypeControl : UserControl, IComponentConnector
+    internal partial class ChangeViewTypeControl : UserControl
     {
         // Token: 0x060006F3 RID: 1779 RVA: 0x0002F376 File Offset: 0x0002D576
         public ChangeViewTypeControl()
@@ -102,100 +102,8 @@ namespace iExplorer
             this.mainControl.CloseViewTypePopup();
         }
 
-        // Token: 0x060006FC RID: 1788 RVA: 0x0002F510 File Offset: 0x0002D710
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (this._contentLoaded)
-            {
-                return;
-            }
-            this._contentLoaded = true;
-            Uri resourceLocator = new Uri("/iBrowse;component/main%20window/main%20view%20area/tab%20view/changeviewtypecontrol.xaml", UriKind.Relative);
-            Application.LoadComponent(this, resourceLocator);
-        }
-
-        // Token: 0x060006FD RID: 1789 RVA: 0x0002F548 File Offset: 0x0002D748
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    this.label1 = (System.Windows.Controls.Label)target;
-                    return;
-                case 2:
-                    this.label6 = (System.Windows.Controls.Label)target;
-                    return;
-                case 3:
-                    this.label7 = (System.Windows.Controls.Label)target;
-                    return;
-                case 4:
-                    this.sli_View = (System.Windows.Controls.Slider)target;
-                    this.sli_View.AddHandler(System.Windows.Controls.Primitives.Thumb.DragCompletedEvent, new System.Windows.Controls.Primitives.DragCompletedEventHandler(this.sli_View_DragCompleted));
-                    this.sli_View.ValueChanged += this.sli_View_ValueChanged;
-                    return;
-                case 5:
-                    this.btn_LargeIcons = (System.Windows.Controls.Button)target;
-                    this.btn_LargeIcons.Click += this.btn_LargeIcons_Click;
-                    return;
-                case 6:
-                    this.btn_MediumIcons = (System.Windows.Controls.Button)target;
-                    this.btn_MediumIcons.Click += this.btn_MediumIcons_Click;
-                    return;
-                case 7:
-                    this.btn_SmallIcons = (System.Windows.Controls.Button)target;
-                    this.btn_SmallIcons.Click += this.btn_SmallIcons_Click;
-                    return;
-                case 8:
-                    this.btn_Details = (System.Windows.Controls.Button)target;
-                    this.btn_Details.Click += this.btn_Details_Click;
-                    return;
-                case 9:
-                    this.btn_Tiles = (System.Windows.Controls.Button)target;
-                    this.btn_Tiles.Click += this.btn_Tiles_Click;
-                    return;
-                default:
-                    this._contentLoaded = true;
-                    return;
-            }
-        }
-
         // Token: 0x04000248 RID: 584
         private IEMainControl mainControl;
-
-        // Token: 0x0400024A RID: 586
-        internal System.Windows.Controls.Label label1;
-
-        // Token: 0x0400024B RID: 587
-        internal System.Windows.Controls.Label label6;
-
-        // Token: 0x0400024C RID: 588
-        internal System.Windows.Controls.Label label7;
-
-        // Token: 0x0400024D RID: 589
-        internal System.Windows.Controls.Slider sli_View;
-
-        // Token: 0x0400024F RID: 591
-        internal System.Windows.Controls.Button btn_LargeIcons;
-
-        // Token: 0x04000250 RID: 592
-        internal System.Windows.Controls.Button btn_MediumIcons;
-
-        // Token: 0x04000251 RID: 593
-        internal System.Windows.Controls.Button btn_SmallIcons;
-
-        // Token: 0x04000252 RID: 594
-        internal System.Windows.Controls.Button btn_Details;
-
-        // Token: 0x04000253 RID: 595
-        internal System.Windows.Controls.Button btn_Tiles;
-
-        // Token: 0x04000254 RID: 596
-        private bool _contentLoaded;
 
         // Token: 0x02000066 RID: 102
         private enum viewTypeSliderValues

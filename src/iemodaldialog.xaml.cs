@@ -17,7 +17,7 @@ namespace iExplorer
     /// <summary>
     /// Interaction logic for IEModalDialog.xaml
     /// </summary>
-    internal class IEModalDialog : UserControl, IComponentConnector
+    internal partial class IEModalDialog : UserControl
     {
         // Token: 0x06000545 RID: 1349 RVA: 0x000241E2 File Offset: 0x000223E2
         public IEModalDialog()
@@ -88,6 +88,28 @@ namespace iExplorer
             return this._result;
         }
 
+        /// <summary>
+        /// Shows the message with OK and Cancel and waits like ShowCustomDialog. True means OK.
+        /// </summary>
+        public bool ShowHandlerDialog(string message)
+        {
+            this.MessageTextBlock.Text = message;
+            this.border_ContentArea.Child = this.grid_TopContentArea;
+            this.Visibility = Visibility.Visible;
+            this._parent.IsEnabled = false;
+            this._hideRequest = false;
+            while (!this._hideRequest)
+            {
+                if (this.Dispatcher.HasShutdownStarted || this.Dispatcher.HasShutdownFinished)
+                {
+                    break;
+                }
+                this.Dispatcher.Invoke(DispatcherPriority.Background, new ThreadStart(() => { }));
+                Thread.Sleep(20);
+            }
+            return this._result;
+        }
+
         // Token: 0x06000548 RID: 1352 RVA: 0x00024398 File Offset: 0x00022598
         public void HideHandlerDialog()
         {
@@ -116,57 +138,6 @@ namespace iExplorer
             this.OkButton_Click(sender, e);
         }
 
-        // Token: 0x0600054C RID: 1356 RVA: 0x000243E0 File Offset: 0x000225E0
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (this._contentLoaded)
-            {
-                return;
-            }
-            this._contentLoaded = true;
-            Uri resourceLocator = new Uri("/iBrowse;component/main%20window/iemodaldialog.xaml", UriKind.Relative);
-            Application.LoadComponent(this, resourceLocator);
-        }
-
-        // Token: 0x0600054D RID: 1357 RVA: 0x00024418 File Offset: 0x00022618
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    this.modalRoot = (IEModalDialog)target;
-                    return;
-                case 2:
-                    this.border_ContentArea = (System.Windows.Controls.Border)target;
-                    return;
-                case 3:
-                    this.grid_TopContentArea = (System.Windows.Controls.Grid)target;
-                    return;
-                case 4:
-                    this.MessageTextBlock = (System.Windows.Controls.TextBlock)target;
-                    return;
-                case 5:
-                    this.grid_buttonArea = (UniformGrid)target;
-                    return;
-                case 6:
-                    this.OkButton = (System.Windows.Controls.Button)target;
-                    this.OkButton.Click += this.OkButton_Click;
-                    return;
-                case 7:
-                    this.CancelButton = (System.Windows.Controls.Button)target;
-                    this.CancelButton.Click += this.CancelButton_Click;
-                    return;
-                default:
-                    this._contentLoaded = true;
-                    return;
-            }
-        }
-
         // Token: 0x04000210 RID: 528
         private bool _hideRequest;
 
@@ -175,29 +146,5 @@ namespace iExplorer
 
         // Token: 0x04000212 RID: 530
         private UIElement _parent;
-
-        // Token: 0x0400021A RID: 538
-        internal IEModalDialog modalRoot;
-
-        // Token: 0x0400021B RID: 539
-        internal System.Windows.Controls.Border border_ContentArea;
-
-        // Token: 0x0400021C RID: 540
-        internal System.Windows.Controls.Grid grid_TopContentArea;
-
-        // Token: 0x0400021D RID: 541
-        internal System.Windows.Controls.TextBlock MessageTextBlock;
-
-        // Token: 0x0400021E RID: 542
-        internal UniformGrid grid_buttonArea;
-
-        // Token: 0x0400021F RID: 543
-        internal System.Windows.Controls.Button OkButton;
-
-        // Token: 0x04000220 RID: 544
-        internal System.Windows.Controls.Button CancelButton;
-
-        // Token: 0x04000221 RID: 545
-        private bool _contentLoaded;
     }
 }

@@ -889,9 +889,10 @@ namespace iExplorer.Utilities
             string[] video_types = new string[] { ".mp4", ".mov", ".avi" };
             string[] audio_types = new string[] { ".mp3", ".m4p", ".caf", ".wav", ".au", ".midi", ".mid", ".m4b", ".m4v", ".m4a" };
 
-            string fileExt = IDeviceLibrary.IDPathInfo.UnixGetPathExtension(fn).ToLower();
+            string fileExt = IDeviceLibrary.IDPathInfo.UnixGetPathExtension(fn);
 
             if (fileExt == null) { return IEPreviewType.Unknown; }
+            fileExt = fileExt.ToLower();
 
             // ".amr" is checked before any of the type lists.
             if (fileExt == ".amr")

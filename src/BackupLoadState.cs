@@ -1,0 +1,8 @@
+namespace iExplorer
+{
+    internal enum BackupLoadState
+    {
+        NotLoaded,
+        Finished
+    }
+}

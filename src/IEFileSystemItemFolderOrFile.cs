@@ -1,0 +1,8 @@
+namespace iExplorer
+{
+    internal enum IEFileSystemItemFolderOrFile
+    {
+        File,
+        Folder
+    }
+}
