@@ -94,20 +94,7 @@ namespace iExplorer
         public bool ShowHandlerDialog(string message)
         {
             this.MessageTextBlock.Text = message;
-            this.border_ContentArea.Child = this.grid_TopContentArea;
-            this.Visibility = Visibility.Visible;
-            this._parent.IsEnabled = false;
-            this._hideRequest = false;
-            while (!this._hideRequest)
-            {
-                if (this.Dispatcher.HasShutdownStarted || this.Dispatcher.HasShutdownFinished)
-                {
-                    break;
-                }
-                this.Dispatcher.Invoke(DispatcherPriority.Background, new ThreadStart(() => { }));
-                Thread.Sleep(20);
-            }
-            return this._result;
+            return this.ShowCustomDialog(this.grid_TopContentArea, this.OkButton, true);
         }
 
         // Token: 0x06000548 RID: 1352 RVA: 0x00024398 File Offset: 0x00022598
