@@ -329,7 +329,7 @@ namespace iExplorer
 
         /// <summary>
         /// Leaves an empty collection and marks the node Loaded and Finished, so reading Children
-        /// does not start loading again. The error goes only to the console.
+        /// does not start loading again. The error goes only to the console; the overlay is hidden.
         /// </summary>
         public void OnBackupError(MPDeviceBackup backup)
         {
@@ -340,6 +340,10 @@ namespace iExplorer
             this._childrenAreLoaded = IEFileSystemItem.IEFSIChildrenLoadingStatus.Loaded;
             this._backupLoadState = BackupLoadState.Finished;
             Console.Out.WriteLine("Got an error with the backup: {0}", backup.ErrorMessage);
+            if (IEMainWindow.ActiveWindow != null && IEMainWindow.ActiveWindow.iEMainControl1 != null)
+            {
+                IEMainWindow.ActiveWindow.iEMainControl1.ShowLoadingUIElement(false, "");
+            }
         }
 
         public override bool HandlesContextMenu_ViewInExplorer

@@ -157,6 +157,8 @@ namespace iExplorer {
             // The main control is added before the connect screen; later Grid children draw on
             // top, so the connect screen covers it.
             this.windowGrid.Children.Add(this.iEMainControl1);
+            // The centre list starts at the shared root, where the path bar starts.
+            this.SelectedFSIDirectory = IEFileSystemItem.Root;
             DisplayConnectDeviceScreen();
 
             //***************************************************
@@ -381,6 +383,7 @@ namespace iExplorer {
                 _indexInHistory = 0;
             }
             this.SelectedFSIDirectory = _selectedFSIHistory[_indexInHistory];
+            _isSelectingFromHistory = false;
         }
 
         /// <summary>
@@ -394,6 +397,7 @@ namespace iExplorer {
                 _indexInHistory = _selectedFSIHistory.Count - 1;
             }
             this.SelectedFSIDirectory = _selectedFSIHistory[_indexInHistory];
+            _isSelectingFromHistory = false;
         }
 
         private IEFileSystemItem _selectedFSIDirectory;

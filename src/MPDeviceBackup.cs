@@ -1373,10 +1373,16 @@ namespace iExplorer
             // immediately load the backups and obtain their info
             // (even if using an external URL to the disk, we still support the same layout, but we behave a bit differently
             // when we specifically find backups by looking at the disk
-            bool backupResult = _DoBackupAtBasePath(_basePath);
+            bool backupResult = false;
+            try
+            {
+                backupResult = _DoBackupAtBasePath(_basePath);
+            }
+            catch (Exception)
+            {
+                // already logged; a failed backup (e.g. no backup tool) is reported below as an error
+            }
             bool parseResult = true;
-            // _DoBackupAtBasePath either returns true or throws, so backupResult is true whenever
-            // this line is reached.
             if (backupResult) // only parse once the backup has succeeded
             {
                 parseResult = _ParseAtBasePath(_basePath);

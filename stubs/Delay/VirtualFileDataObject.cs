@@ -94,13 +94,17 @@ namespace Delay
             _data.SetData(DataFormats.GetDataFormat(dataFormat).Name, new MemoryStream(data.ToArray()));
         }
 
+        /// <summary>
+        /// The temporary files stand in for virtual files, which a drop target can only copy, so
+        /// only Copy is offered: a move on the same drive would skip the drop watcher's marker.
+        /// </summary>
         public static DragDropEffects DoDragDrop(DependencyObject dragSource, VirtualFileDataObject data, DragDropEffects allowedEffects)
         {
             if (data._startAction != null)
             {
                 data._startAction(data);
             }
-            DragDropEffects effect = DragDrop.DoDragDrop(dragSource, data._data, allowedEffects);
+            DragDropEffects effect = DragDrop.DoDragDrop(dragSource, data._data, allowedEffects & DragDropEffects.Copy);
             data.PerformedDropEffect = effect;
             if (data._endAction != null)
             {
