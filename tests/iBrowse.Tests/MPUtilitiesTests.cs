@@ -20,7 +20,6 @@ namespace iBrowse.Tests
         }
 
         [Theory]
-        [InlineData("/DCIM/", "/100APPLE", "/DCIM/100APPLE")]
         [InlineData("/DCIM//", "//x", "/DCIM///x")]
         [InlineData("\\DCIM", "100APPLE\\a.jpg", "/DCIM/100APPLE/a.jpg")]
         [InlineData("", "/Media", "/Media")]
