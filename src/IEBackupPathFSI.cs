@@ -60,6 +60,11 @@ namespace iExplorer
 
         public override void RefreshChildren()
         {
+            // Only folders have a child list to refresh.
+            if (!this.IsDirectory)
+            {
+                return;
+            }
             lock (this._children)
             {
                 this._childrenAreLoaded = IEFileSystemItem.IEFSIChildrenLoadingStatus.Loading;

@@ -149,11 +149,11 @@ namespace iExplorer
 
         private void mi_AddFiles_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            // The target is the single selected item, otherwise the current directory. With
-            // several items selected and no directory set, nothing happens.
+            // The target is the single selected item when it is a folder, otherwise the current
+            // directory. With no folder selected and no directory set, nothing happens.
             IEFileSystemItem copyTargetFSI = null;
 
-            if (this._currentFSIs.Count == 1)
+            if (this._currentFSIs.Count == 1 && this._currentFSIs[0].IsDirectory)
             {
                 copyTargetFSI = this._currentFSIs[0];
             }

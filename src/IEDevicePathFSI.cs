@@ -609,7 +609,12 @@ namespace iExplorer {
 			newFullPath = newFullPath.Replace("\\", "/");
 			Device.Rename(this.FullPath, newFullPath, this.Service);
 			newFullPath = newFullPath.Replace("/", "\\");
-			IEFileSystemItem newParentNode = DefaultTopMostNode().GetChildWithPath(Path.GetDirectoryName(newFullPath));
+			// The new parent is looked up from the top-most node by the part of the new directory
+			// below it: in an app's "/Documents" container "\Documents\sub" becomes "\sub", and
+			// nothing left means the top-most node itself.
+			IEFileSystemItem topMostNode = DefaultTopMostNode();
+			string newDirectory = Path.GetDirectoryName(newFullPath).Substring(topMostNode.FullPath.Replace("/", "\\").TrimEnd('\\').Length);
+			IEFileSystemItem newParentNode = newDirectory.Trim('\\') == "" ? topMostNode : topMostNode.GetChildWithPath(newDirectory);
 			// Both the new and the old parent are reloaded, so the item leaves one folder and
 			// shows up in the other.
 			newParentNode.RefreshChildren();

@@ -1342,8 +1342,9 @@ namespace iExplorer
             {
                 try
                 {
-                    // Process.Start hands FullPath to the shell. Any failure to open is ignored.
-                    Process.Start(FullPath);
+                    // Process.Start hands the item's file on disk (LocalPath) to the shell, or
+                    // FullPath where it has none. Any failure to open is ignored.
+                    Process.Start(LocalPath ?? FullPath);
                 }
                 catch (Exception)
                 {

@@ -1115,6 +1115,9 @@ namespace iExplorer
             catch (Exception exc)
             {
                 LogViewer.LogEvent("Backup error -- " + exc.ToString());
+                // The busy message goes, as at the end of a backup.
+                IEBusyStatusManager.RemoveBusyStatusMessage(_backupStatusText);
+                _backupStatusText = null;
                 // Callers see only this generic message; the details go to the log.
                 throw new Exception("Device backup failed.");
             }
