@@ -15,8 +15,8 @@ namespace iExplorer
 	/// </summary>
 	sealed class IEDeviceAppAccessFSI : IEFileSystemItem
 	{
-		protected List<IEFileSystemItem> _allApps;
-		protected List<IEFileSystemItem> _appsWithFileAccess;
+		protected List<IEFileSystemItem> _allApps = new List<IEFileSystemItem>();
+		protected List<IEFileSystemItem> _appsWithFileAccess = new List<IEFileSystemItem>();
 
 		internal IEDeviceAppAccessFSI(IEFileSystemItem deviceParent)
 			: base(deviceParent, FSItemType.AppAccess, null, "Apps", true)

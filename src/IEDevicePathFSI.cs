@@ -77,11 +77,13 @@ namespace iExplorer {
 		/// until the running refresh ends.
 		/// </summary>
 		public override void RefreshChildren() {
-			if(_childrenAreLoaded == IEFSIChildrenLoadingStatus.Loading) {
-				// In these cases, DO NOT SET childrenAreLoaded to false.  Just wait for the other Thread to finish what it's doing.
-				return;
+			lock (this) {
+				if(_childrenAreLoaded == IEFSIChildrenLoadingStatus.Loading) {
+					// In these cases, DO NOT SET childrenAreLoaded to false.  Just wait for the other Thread to finish what it's doing.
+					return;
+				}
+				_childrenAreLoaded = IEFSIChildrenLoadingStatus.Loading;
 			}
-			_childrenAreLoaded = IEFSIChildrenLoadingStatus.Loading;
 			string statusMessage2 = string.Format("Opening Directory {0}...", this.DisplayName);
 			IEBusyStatusManager.AddBusyStatusMessage(statusMessage2);
 			string statusMessage = string.Format("Loading {0}", this.DisplayName);
@@ -224,9 +226,9 @@ namespace iExplorer {
 				// The file is copied to the temp directory on first read. A failed copy leaves the
 				// path null, so the next read tries again. Directories never get a copy.
 				if(_cachedFilePath == null && !IsDirectory) {
+					// Status Message
+					string statusMessage = string.Format("Loading {0}", this.RelativePath);
 					try {
-						// Status Message
-						string statusMessage = string.Format("Loading {0}", this.RelativePath);
 						IEBusyStatusManager.AddBusyStatusMessage(statusMessage);
 
 						// Create new Path
@@ -248,14 +250,14 @@ namespace iExplorer {
 						if(Device.CopyFromDeviceToComputer(sourcePath, destPath, _idPathInfo.Service)) {
 							_cachedFilePath = destPath;
 						}
-
-						//Remove Status Message
-						IEBusyStatusManager.RemoveBusyStatusMessage(statusMessage);
 					} catch(DirectoryNotFoundException e) {
 						MPCrashReporter.LogViewer.LogEvent("Directory not found exception from IEDevicePathFSI CachedFilePath");
 						MPCrashReporter.LogViewer.LogEvent("Exception details: " + e.ToString());
 						// Report this error as an exception up the ladder
 						throw new Exception("Device path directory not found");
+					} finally {
+						//Remove Status Message
+						IEBusyStatusManager.RemoveBusyStatusMessage(statusMessage);
 					}
 				}
 				return _cachedFilePath;				
@@ -371,8 +373,8 @@ namespace iExplorer {
 			}
 			// Blocks the calling thread until the queued action pulses its _locker.
 			IEActionWriteStream action = new IEActionWriteStream(this, ref stream);
-			action.Enqueue();
 			lock(action._locker) {
+				action.Enqueue();
 				System.Threading.Monitor.Wait(action._locker);
 			}
 		}

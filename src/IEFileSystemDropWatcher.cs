@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.IO;
 using iExplorer.Actions;
@@ -16,6 +17,7 @@ namespace iExplorer
     {
         public const string FSW_DRAG_NAME = "iedrag.iexplorer-temp";
         private static IEFileSystemDropWatcher _sharedInstance;
+        private List<FileSystemWatcher> _watchers = new List<FileSystemWatcher>();
 
         public static IEFileSystemDropWatcher SharedInstance
         {
@@ -55,6 +57,7 @@ namespace iExplorer
                         watcher.Changed += new FileSystemEventHandler(fsw_Changed);
                         watcher.IncludeSubdirectories = true;
                         watcher.EnableRaisingEvents = true;
+                        _watchers.Add(watcher);
                     }
                     catch (Exception e)
                     {

@@ -402,7 +402,7 @@ namespace iExplorer
             String localPath = "";
             while (temp != this && temp != null)
             {
-                localPath = "\\" + DisplayPath + localPath;
+                localPath = "\\" + temp.DisplayName + localPath;
                 temp = temp.ParentNode;
             }
             return localPath;
@@ -1492,8 +1492,9 @@ namespace iExplorer
 			if (!_imageSourcesForExtensionIcons.ContainsKey(extension))
             {
                 // Create a temporary file, change its extension, then check what system icon it'd get
-				string tempPath = Path.ChangeExtension(System.IO.Path.GetTempFileName(), extension);
-                File.Create(tempPath);
+				string tempFileName = System.IO.Path.GetTempFileName();
+				string tempPath = Path.ChangeExtension(tempFileName, extension);
+                File.Create(tempPath).Close();
                 using (System.Drawing.Icon sysicon = System.Drawing.Icon.ExtractAssociatedIcon(tempPath))
 				{
 					BitmapSource bitmapSourceFromSysIcon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(
@@ -1507,6 +1508,8 @@ namespace iExplorer
 					}
                     _imageSourcesForExtensionIcons.Add(extension, bitmapSourceFromSysIcon);
 				}
+				File.Delete(tempPath);
+				File.Delete(tempFileName);
 			}
 			return _imageSourcesForExtensionIcons[extension ];
 		}

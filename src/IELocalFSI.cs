@@ -135,11 +135,13 @@ namespace iExplorer
                             // order. Entries are full paths.
                             childrenNames.AddRange(Directory.GetDirectories(_fullLocalPath));
                             childrenNames.AddRange(Directory.GetFiles(_fullLocalPath));
+                            _cannotAccess = false;
                         }
                         catch
                         {
                             // On an access failure the listing is empty, so every existing child
-                            // is removed below and CannotAccess becomes true.
+                            // is removed below and CannotAccess becomes true until a listing
+                            // succeeds again.
                             childrenNames.Clear();
                             _cannotAccess = true;
                         }
@@ -152,11 +154,11 @@ namespace iExplorer
                         List<string> existingChildrenNames = new List<string>();
                         foreach (IEFileSystemItem pFSIChild in _children)
                         {
-                            if (!childrenNames.Contains(pFSIChild.DisplayName))
+                            if (!childrenNames.Contains(pFSIChild.FullPath))
                             {
                                 IEFSIChildrenToRemove.Add(pFSIChild);
                             }
-                            existingChildrenNames.Add(pFSIChild.DisplayName);
+                            existingChildrenNames.Add(pFSIChild.FullPath);
                         }
 
                         foreach (string childName in childrenNames)
@@ -226,11 +228,17 @@ namespace iExplorer
             }
             else
             {
-                FileStream tmpReadStream = new FileStream(this.FullLocalPath, FileMode.Open);
+                FileStream tmpReadStream = new FileStream(this.FullLocalPath, FileMode.Open, FileAccess.Read);
                 if (tmpReadStream != null)
                 {
-                    tmpReadStream.CopyTo(stream);
-                    tmpReadStream.Close();
+                    try
+                    {
+                        tmpReadStream.CopyTo(stream);
+                    }
+                    finally
+                    {
+                        tmpReadStream.Close();
+                    }
                 }
             }
         }

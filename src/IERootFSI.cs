@@ -72,7 +72,7 @@ namespace iExplorer
             // New devices are inserted at index 0, so the most recently added device is listed
             // first.
             IERootFSI.SharedInstance._children.Insert(0, deviceRoot);
-            if (IERootFSI.SharedInstance._children.Count == 1)
+            if (IERootFSI.AllDeviceItems.Count == 1)
             {
                 IERootFSI.SharedInstance._forwardingFSI = deviceRoot;
             }
@@ -93,7 +93,7 @@ namespace iExplorer
             {
                 deviceRoot = new IEDeviceRootFSI((IEFileSystemItem)IERootFSI.SharedInstance, device);
                 IERootFSI.SharedInstance._children.Insert(0, deviceRoot);
-                if (IERootFSI.SharedInstance._children.Count == 1)
+                if (IERootFSI.AllDeviceItems.Count == 1)
                 {
                     IERootFSI.SharedInstance._forwardingFSI = deviceRoot;
                 }

@@ -38,7 +38,8 @@ namespace iExplorer.Actions
         private static bool _cancelAllPressed               = false;
         /// <summary>
         /// Lets a newly started RunQueue task return at once while a loop is already draining. The
-        /// running loop picks up anything queued later.
+        /// running loop picks up anything queued later. It is read and set under the
+        /// ActionHistory lock, like the queues, so a loop clears it only when nothing is queued.
         /// </summary>
         private static bool b_runQueueIsRunning             = false;
         /// <summary>
@@ -109,7 +110,10 @@ namespace iExplorer.Actions
         {
             _cancelAllPressed = false;
             
-            OperationQueue.Enqueue(act);
+            lock (ActionHistory)
+            {
+                OperationQueue.Enqueue(act);
+            }
           
             if (updateDetailsNow)
             {                                
@@ -139,13 +143,19 @@ namespace iExplorer.Actions
         // This method pops out an IEAction and executes all of its children.
         private static void RunQueue()
         {
-            // Any exception from an action ends the loop. The flag is cleared so the next
-            // QueueAction starts a fresh runner, and the cancel button is not hidden.
+            // An exception from an action is logged and the loop goes on. Any other exception
+            // ends the loop; the flag is cleared so the next QueueAction starts a fresh runner,
+            // and the cancel button is not hidden.
             try
             {
-                if (!b_runQueueIsRunning)
+                bool startLoop;
+                lock (ActionHistory)
                 {
+                    startLoop = !b_runQueueIsRunning;
                     b_runQueueIsRunning = true;
+                }
+                if (startLoop)
+                {
                     IEBottomBarControl.SetCancelButtonIsVisible(true);
 
                     // Cool trick: Loop until all operations from both arrays are finished,
@@ -155,25 +165,28 @@ namespace iExplorer.Actions
                         // Stays null when neither queue yields an action, so that pass only clears
                         // the running flag and ends the loop.
                         IEAction action = null;
-                        // Check for any regular transfer operations in the queue
-                        if (OperationQueue.Count > 0 && !_cancelAllPressed)
+                        lock (ActionHistory)
                         {
-                            // While cancel-all is set this branch is skipped, so only thumbnails
-                            // are processed until QueueAction clears the flag.
-                            action = OperationQueue.Dequeue();
-                            ActionHistory.Add(action);
-                        }
+                            // Check for any regular transfer operations in the queue
+                            if (OperationQueue.Count > 0 && !_cancelAllPressed)
+                            {
+                                // While cancel-all is set this branch is skipped, so only thumbnails
+                                // are processed until QueueAction clears the flag.
+                                action = OperationQueue.Dequeue();
+                                ActionHistory.Add(action);
+                            }
 
-                        // Check for any file thumbnails that need to be loaded
-                        else if (ThumbnailQueue.Count > 0)
-                        {
-                            action = ThumbnailQueue.Dequeue();
-                        }
+                            // Check for any file thumbnails that need to be loaded
+                            else if (ThumbnailQueue.Count > 0)
+                            {
+                                action = ThumbnailQueue.Dequeue();
+                            }
 
-                        // Nothing else to process.  Close the queue and kill this task.
-                        else
-                        {
-                            b_runQueueIsRunning = false;
+                            // Nothing else to process.  Close the queue and kill this task.
+                            else
+                            {
+                                b_runQueueIsRunning = false;
+                            }
                         }
 
                         // Fire the action no matter what type it is!
@@ -188,8 +201,15 @@ namespace iExplorer.Actions
                             IEBusyStatusManager.AddBusyStatusMessage(action.BusyStatusMessage);
                             IETransferDetailsControl.UpdateAllInstances();
 
-                            // trigger the action here            
-                            action.StartAction();
+                            try
+                            {
+                                // trigger the action here            
+                                action.StartAction();
+                            }
+                            catch (Exception saEx)
+                            {
+                                MPCrashReporter.LogViewer.LogEvent(MPCrashReporter.EventLogEntryType.Error, "Caught exception in the RunQueue Task: " + saEx.ToString());
+                            }
 
                             // Set after StartAction returns, including after a cancel.
                             // b_didFinishSuccessfully is left to the action itself.
@@ -429,7 +449,10 @@ namespace iExplorer.Actions
             // Set before clearing so the running loop stops taking operations. Thumbnails still
             // run, and the active action's own Cancel decides how much of it stops.
             _cancelAllPressed = true;
-            OperationQueue.Clear();
+            lock (ActionHistory)
+            {
+                OperationQueue.Clear();
+            }
             if (_activeActionTransfer != null)
             {
                 _activeActionTransfer.Cancel();
@@ -685,7 +708,7 @@ namespace iExplorer.Actions
 
                 if (this.TargetParentFSI != null)
                 {
-                    sb.AppendFormat(string.Format(" to {0}", this.TargetParentFSI.RelativePath));
+                    sb.AppendFormat(" to {0}", this.TargetParentFSI.RelativePath);
                 }
 
                 return sb.ToString();

@@ -54,14 +54,18 @@ namespace iExplorer.Actions
                 // Create new target folder
                 IEFileSystemItem newFolderFSI = null;
                 // Before creating a new folder, ensure that it does not already exist
-                foreach (IEFileSystemItem childFSI in targetFSI.Children)
+                targetFSI.LoadChildrenIfNeeded();
+                if (targetFSI.Children != null)
                 {
-                    // An existing folder with the same display name is reused, so copying into a
-                    // folder that already holds it merges the contents.
-                    if (childFSI.IsDirectory && srcFSI.DisplayName == childFSI.DisplayName)
+                    foreach (IEFileSystemItem childFSI in targetFSI.Children)
                     {
-                        newFolderFSI = childFSI;
-                        break;
+                        // An existing folder with the same display name is reused, so copying into a
+                        // folder that already holds it merges the contents.
+                        if (childFSI.IsDirectory && srcFSI.DisplayName == childFSI.DisplayName)
+                        {
+                            newFolderFSI = childFSI;
+                            break;
+                        }
                     }
                 }
                 // New folder does not exist, create it.

@@ -88,9 +88,9 @@ namespace iExplorer.Actions
         {
             get
             {
-                // " with Errors" is appended whenever b_didFinishSuccessfully is false, which
-                // includes the time before the action finishes.
-                string errTag = this.b_didFinishSuccessfully ? "" : " with Errors";
+                // " with Errors" is appended once the action has finished with
+                // b_didFinishSuccessfully false.
+                string errTag = this.b_didFinishSuccessfully || !this.b_isFinished ? "" : " with Errors";
                 if (!this.b_isFinished)
                 {
                     if (_sourceFSI != null)

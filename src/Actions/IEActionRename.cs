@@ -10,6 +10,7 @@ namespace iExplorer.Actions
         private readonly string _newName;
 
         private readonly IEFileSystemItem _srcFSI;
+        private readonly string _oldName;
 
         /// <summary>
         /// Built once on first read and kept, so it holds the old display name. StartAction changes
@@ -22,6 +23,7 @@ namespace iExplorer.Actions
         {
             _newName = newName;
             _srcFSI = targetFSI;
+            _oldName = targetFSI.DisplayName;
         }
 
         // UI specific impl
@@ -69,8 +71,8 @@ namespace iExplorer.Actions
                     }
                     else
                     {
-                       // Any other type throws on the runner task, where RunQueue logs it and ends
-                       // its loop.
+                       // Any other type throws on the runner task, where RunQueue logs it and goes
+                       // on to the next action.
                        throw new Exception("Are you sure you can rename this type of file: " + _srcFSI.FSIType.ToString());
                     }
                 }
@@ -113,7 +115,7 @@ namespace iExplorer.Actions
                 }
                 else
                 {
-                    return string.Format("Renamed '{0}' to '{1}'", _srcFSI.DisplayName, _newName);
+                    return string.Format("Renamed '{0}' to '{1}'", _oldName, _newName);
                 }
             }
         }

@@ -161,7 +161,10 @@ namespace  iExplorer.Device_Manager
 				{
 					IERootFSI.RemoveDeviceWithDriveName(dName);
 
-					IEMainWindow.ActiveWindow.DisplayOrHideConnectDeviceScreen();
+					if (IEMainWindow.ActiveWindow != null)
+					{
+						IEMainWindow.ActiveWindow.DisplayOrHideConnectDeviceScreen();
+					}
 				});
 
 			}
@@ -178,11 +181,12 @@ namespace  iExplorer.Device_Manager
 		private DriveCountChange numberOfConnectedDrivesDidChange()
 		{
 			DriveCountChange change;
-			if (numberOfConnectedDrives < DriveInfo.GetDrives().Length)
+			int driveCount = DriveInfo.GetDrives().Length;
+			if (numberOfConnectedDrives < driveCount)
 			{
 				change = DriveCountChange.DriveAdded;
 			}
-			else if (numberOfConnectedDrives > DriveInfo.GetDrives().Length)
+			else if (numberOfConnectedDrives > driveCount)
 			{
 				change = DriveCountChange.DriveRemoved;
 			}
@@ -191,7 +195,7 @@ namespace  iExplorer.Device_Manager
 				// No Change
 				change = DriveCountChange.NoChange;
 			}
-			numberOfConnectedDrives = DriveInfo.GetDrives().Length;
+			numberOfConnectedDrives = driveCount;
 			return change;
 		}
 
@@ -207,7 +211,7 @@ namespace  iExplorer.Device_Manager
 				{
 					FileStream stream = null;
 	                stream = new FileStream(System.IO.Path.Combine(di.RootDirectory.ToString(), ITUNES_PREFS_PATH_ON_DEVICE), FileMode.Open, FileAccess.ReadWrite);
-	                BinaryReader reader = new BinaryReader(stream, Encoding.UTF8);
+	                BinaryReader reader = new BinaryReader(stream, Encoding.UTF8, true);
 
 	                byte[] bytes = new byte[reader.BaseStream.Length];
 	                reader.Read(bytes, 0, (int)reader.BaseStream.Length);

@@ -116,7 +116,7 @@ namespace iExplorer.Utilities
             if (str1.Length == 0)
                 return str2;
             else if (str2.Length == 0)
-                return "";
+                return str1;
 
             // Device paths use forward slashes, so backslashes from Windows-style input are
             // normalized before joining.

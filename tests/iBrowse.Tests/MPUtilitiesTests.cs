@@ -23,6 +23,7 @@ namespace iBrowse.Tests
         [InlineData("/DCIM//", "//x", "/DCIM///x")]
         [InlineData("\\DCIM", "100APPLE\\a.jpg", "/DCIM/100APPLE/a.jpg")]
         [InlineData("", "/Media", "/Media")]
+        [InlineData("/DCIM", "", "/DCIM")]
         public void CombineDevicePath_JoinsWithOneSlash(string first, string second, string expected)
         {
             Assert.Equal(expected, MPUtilities.CombineDevicePath(first, second));
