@@ -173,7 +173,7 @@ namespace iExplorer
                             {
                                 Owner = System.Windows.Application.Current.MainWindow,
                                 Title = "Refresh Backup?",
-                                MessageHeaderText = String.Format("This device was last backed up {0} day{1} ago.  Choose 'Refresh' to load the latest backup data from the selected device. Otherwise, simply show data collected from the most recent backup.", numDaysSinceBackup.ToString(), numDaysSinceBackup == 1 ? "" : "s"),
+                                MessageHeaderText = (numDaysSinceBackup < 0 ? "The date of this device's last backup is unknown." : String.Format("This device was last backed up {0} day{1} ago.", numDaysSinceBackup.ToString(), numDaysSinceBackup == 1 ? "" : "s")) + "  Choose 'Refresh' to load the latest backup data from the selected device. Otherwise, simply show data collected from the most recent backup.",
                                 LeftButtonText = "Refresh",
                                 RightButtonText = "Use Last Backup"
                             };

@@ -111,11 +111,17 @@ namespace iExplorer
                 return;
             }
             // FileMode.Open throws if the file is missing from the backup folder.
-            FileStream fs = new FileStream(this.LocalPath, FileMode.Open);
+            FileStream fs = new FileStream(this.LocalPath, FileMode.Open, FileAccess.Read);
             if (fs != null)
             {
-                fs.CopyTo(stream);
-                fs.Close();
+                try
+                {
+                    fs.CopyTo(stream);
+                }
+                finally
+                {
+                    fs.Close();
+                }
             }
         }
 

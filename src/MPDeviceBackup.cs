@@ -12,7 +12,7 @@ using MPCrashReporter;
 namespace iExplorer
 {
     /// <summary>
-    /// One instance per device ID is kept in g_backups. It reads the backup's Manifest.plist and
+    /// One instance per backup folder is kept in g_backups. It reads the backup's Manifest.plist and
     /// mbdb records into per-domain node trees, and can run the backup tool while it reports
     /// progress from file timestamps.
     /// </summary>
@@ -123,8 +123,8 @@ namespace iExplorer
                     // the manifest's own date.
                     backup._lastBackupDate = Directory.GetLastWriteTime(fullPath);
 
-                    // The new instance is cached under its device ID too, so a later GetBackup
-                    // with this ID returns it.
+                    // The new instance is cached too, so a later GetBackup with this ID returns
+                    // it when this is the ID's folder in the default location.
                     g_backups.Add(backup);
                 }
             }
@@ -227,9 +227,8 @@ namespace iExplorer
         }
 
         /// <summary>
-        /// This looks only in the default location and only for a folder named exactly DeviceID. A
-        /// folder name with extra text after the ID, or a backup under another base path, reports
-        /// NoneOrICloud.
+        /// This looks only in the default location, for the folder this backup was found at (named
+        /// DeviceID for GetBackup). A backup under another base path reports NoneOrICloud.
         /// </summary>
         public DeviceBackupState DoesiTunesBackupExist()
         {
@@ -238,7 +237,7 @@ namespace iExplorer
             BackupDirectory = Path.Combine(BackupDirectory, @"Apple Computer\MobileSync\Backup");
 
             // now make it the backup /deviceID
-            BackupDirectory = Path.Combine(BackupDirectory, DeviceID);
+            BackupDirectory = Path.Combine(BackupDirectory, Path.GetFileName(_fullPath));
 
             // if the directory doesn't exist, no backup exists
             if (!Directory.Exists(BackupDirectory))
@@ -296,9 +295,12 @@ namespace iExplorer
 
             // The result is discarded. Check IsParsed or the device fields to see whether anything
             // was read.
-            _ = _ParseAtBasePath(basePath);
-
-            _gettingInfo = false;
+            try {
+                _ = _ParseAtBasePath(basePath);
+            }
+            finally {
+                _gettingInfo = false;
+            }
         }
 
         // Very time-consuming, so be warned we could spend quite a lot of time in here
@@ -313,10 +315,13 @@ namespace iExplorer
 
             // _DoBackupAtBasePath returns true or throws, so the parse only runs after the tool
             // has exited. basePath is not used by the backup step itself.
-            _ = _DoBackupAtBasePath(basePath);
-            _ = _ParseAtBasePath(basePath);
-
-            _gettingInfo = false;
+            try {
+                _ = _DoBackupAtBasePath(basePath);
+                _ = _ParseAtBasePath(basePath);
+            }
+            finally {
+                _gettingInfo = false;
+            }
         }
 
         // Asynchronous, so you have to provide a delegate to report results.  The caller WILL 
@@ -614,8 +619,8 @@ namespace iExplorer
                 // use binary plist to handle encoding for us so we don't have to worry
                 // about the string being UTF8 or whatever
                 BinaryPlist plist = new BinaryPlist();
-                // For an instance made by GetBackup and not yet parsed, _fullPath is null.
-                // Path.Combine above then throws ArgumentNullException, and the catch caches "".
+                // For an instance made by GetBackup, _fullPath is the ID's default folder. If it
+                // holds no manifest yet, Load throws and the catch caches "".
                 plist.Load(manifestFilePath);
                 string plistString = plist.GetXMLString();
 
@@ -799,8 +804,8 @@ namespace iExplorer
             }
             foreach (MPDeviceBackup testBackup in g_backups) 
             {
-                // This is an exact, case-sensitive match against the stored ID.
-                if (testBackup.DeviceID == deviceID) {
+                // This is an exact, case-sensitive match against the ID's default folder.
+                if (testBackup._fullPath == Path.Combine(DefaultBasePath, deviceID)) {
                     backup = testBackup;
                     break;
                 }
@@ -815,6 +820,7 @@ namespace iExplorer
                 string BackupDirectory = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 BackupDirectory = Path.Combine(BackupDirectory, @"Apple Computer\MobileSync\Backup");
                 BackupDirectory = Path.Combine(BackupDirectory, deviceID);
+                backup._fullPath = BackupDirectory;
 
                 // we actuall won't know this yet if it's a new backup, but we can do this to save work if it's already there
                 if (Directory.Exists(BackupDirectory)) {
@@ -866,11 +872,11 @@ namespace iExplorer
         private bool _ParseAtBasePath(string basePath)
         {
             // find the device-based path
-            string devicePath = Path.Combine(basePath, this.DeviceID);
+            string devicePath = Path.Combine(basePath, Path.GetFileName(_fullPath));
 
             // find the database in that path and read it
             mbdb.MBFileRecord[] fileInfo = mbdb.ReadBackup(devicePath, false,  false);
-            // The database is read from basePath joined with DeviceID, so basePath must be the
+            // The database is read from basePath joined with the backup folder's name, so basePath must be the
             // folder that contains the device folder. A null result means nothing was read, and no
             // field is changed.
             if (fileInfo == null)
@@ -1096,6 +1102,9 @@ namespace iExplorer
                 _backupProcess.ErrorDataReceived += new DataReceivedEventHandler(ErrorReceivedEventHandler);
                 _backupProcess.OutputDataReceived += new DataReceivedEventHandler(DataReceivedEventHandler);
                 _backupProcess.Exited += new EventHandler(ExitEventHandler);
+                // read (and drop) the tool's output, so it never blocks on a full pipe
+                _backupProcess.BeginOutputReadLine();
+                _backupProcess.BeginErrorReadLine();
 
                 // turn on a progress timer
                 _fileModTimer = new Timer(2500);
@@ -1115,7 +1124,11 @@ namespace iExplorer
             catch (Exception exc)
             {
                 LogViewer.LogEvent("Backup error -- " + exc.ToString());
-                // The busy message goes, as at the end of a backup.
+                // The status ends (so the progress timer stops) and the busy message goes, as at
+                // the end of a backup.
+                lock (this) {
+                    _backupProcessStatus = BackupProcessStatus.Ended;
+                }
                 IEBusyStatusManager.RemoveBusyStatusMessage(_backupStatusText);
                 _backupStatusText = null;
                 // Callers see only this generic message; the details go to the log.
@@ -1295,6 +1308,7 @@ namespace iExplorer
                     _backupProcess.ErrorDataReceived -= new DataReceivedEventHandler(ErrorReceivedEventHandler);
                     _backupProcess.OutputDataReceived -= new DataReceivedEventHandler(DataReceivedEventHandler);
                     _backupProcess.Exited -= new EventHandler(ExitEventHandler);
+                    _backupProcess.Dispose();
                     _backupProcess = null;
                 }
             }
@@ -1339,7 +1353,15 @@ namespace iExplorer
             // immediately load the backups and obtain their info
             // (even if using an external URL to the disk, we still support the same layout, but we behave a bit differently
             // when we specifically find backups by looking at the disk
-            bool result = _ParseAtBasePath(_basePath);
+            bool result = false;
+            try
+            {
+                result = _ParseAtBasePath(_basePath);
+            }
+            catch (Exception)
+            {
+                // e.g. a manifest that can't be loaded; reported below as an error
+            }
 
             // ready to go, clear both the busy status and the download-in-process so future
             // calls to devices will work
@@ -1388,7 +1410,14 @@ namespace iExplorer
             bool parseResult = true;
             if (backupResult) // only parse once the backup has succeeded
             {
-                parseResult = _ParseAtBasePath(_basePath);
+                try
+                {
+                    parseResult = _ParseAtBasePath(_basePath);
+                }
+                catch (Exception)
+                {
+                    parseResult = false;
+                }
             }
 
             // ready to go, clear both the busy status and the download-in-process so future
@@ -1456,7 +1485,7 @@ namespace iExplorer
         private bool? _isEncrypted = false;     // if not set, guess, since older manifest don't set it
 
         /// <summary>
-        /// Set by GetBackupWithPath and overwritten by every successful parse.
+        /// Set by GetBackup and GetBackupWithPath and overwritten by every successful parse.
         /// </summary>
         public string _fullPath;
     }

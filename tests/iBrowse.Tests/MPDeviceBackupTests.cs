@@ -15,19 +15,23 @@ namespace iBrowse.Tests
         const string Id = "0123456789abcdef0123456789abcdef01234567";
         const string Lockdown = "<key>DeviceName</key><string>My Phone</string><key>ProductType</key><string>iPhone4,1</string><key>PhoneNumber</key><string>555</string>";
 
-        [Fact]
-        public void ParseNow_ReadsDomainsFilesAndName()
+        [Theory]
+        [InlineData("")]
+        [InlineData("-20200102-030405")] // extra text after the device ID
+        public void ParseNow_ReadsDomainsFilesAndName(string suffix)
         {
             using (var t = new TempBackup(Lockdown, false))
             {
-                Assert.Equal(new[] { t.Folder }, MPDeviceBackup.GetValidBackupPaths(t.Base));
-                var b = MPDeviceBackup.GetBackupWithPath(t.Folder);
+                string folder = t.Folder + suffix;
+                if (suffix != "") Directory.Move(t.Folder, folder);
+                Assert.Equal(new[] { folder }, MPDeviceBackup.GetValidBackupPaths(t.Base));
+                var b = MPDeviceBackup.GetBackupWithPath(folder);
                 b.ParseNow(t.Base);
                 Assert.True(b.IsParsed);
                 Assert.Equal(new[] { "HomeDomain", "AppDomain-com.example.app" }, b.DomainNames());
                 Assert.Equal(new[] { "Library" }, b.ItemChildren("/", "HomeDomain"));
                 Assert.True(b.IsItemFolder("/Library/Preferences", "HomeDomain"));
-                Assert.Equal(Path.Combine(t.Folder, Key("HomeDomain-Library/Preferences/a.plist")), b.ItemLocalPath("/Library/Preferences/a.plist", "HomeDomain"));
+                Assert.Equal(Path.Combine(folder, Key("HomeDomain-Library/Preferences/a.plist")), b.ItemLocalPath("/Library/Preferences/a.plist", "HomeDomain"));
                 // Library/c.txt has no stored file, so no node
                 Assert.Equal(new[] { "Preferences" }, b.ItemChildren("/Library", "HomeDomain"));
                 Assert.Equal("My Phone", b.ShortDisplayName);
@@ -50,6 +54,29 @@ namespace iBrowse.Tests
                 Assert.False(b.IsParsed);
                 Assert.Empty(b.DomainNames());
             }
+        }
+
+        [Fact]
+        public void ParseNow_AfterAParseThatThrew_ParsesAgain()
+        {
+            using (var t = new TempBackup(Lockdown, false))
+            {
+                string manifest = Path.Combine(t.Folder, "Manifest.plist");
+                string text = File.ReadAllText(manifest);
+                File.Delete(manifest);
+                var b = MPDeviceBackup.GetBackupWithPath(t.Folder);
+                Assert.ThrowsAny<Exception>(() => b.ParseNow(t.Base));
+                File.WriteAllText(manifest, text);
+                b.ParseNow(t.Base);
+                Assert.True(b.IsParsed);
+            }
+        }
+
+        [Fact]
+        public void GetBackupWithPath_ForTheIDsDefaultFolder_ReturnsTheGetBackupInstance()
+        {
+            const string id = "fedcba9876543210fedcba9876543210fedcba98";
+            Assert.Same(MPDeviceBackup.GetBackup(id), MPDeviceBackup.GetBackupWithPath(Path.Combine(MPDeviceBackup.DefaultBasePath, id)));
         }
 
         [Theory]
