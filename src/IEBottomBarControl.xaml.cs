@@ -128,6 +128,7 @@ namespace iExplorer
         /// </summary>
         public static void SetCancelButtonIsVisible(bool isVisible)
         {
+            lock (_allInstances)
             foreach (IEBottomBarControl bbc in _allInstances)
             {
                 bbc.Dispatcher.BeginInvoke((BusyStatusUpdateDelegate)delegate

@@ -14,6 +14,9 @@ namespace iExplorer
         private static ContextMenu _sharedFSIContextMenu;
         private List<IEFileSystemItem> _currentFSIs;
         private IEFileSystemItem _currentDirectoryFSI;
+        // The item's own menu whose items the shared menu holds, so they go back to it when the
+        // shared menu is rebuilt.
+        private ContextMenu _lendingContextMenu;
 
         /// <summary>
         /// These are readonly and assigned in the private constructor, which replaces the null
@@ -84,8 +87,8 @@ namespace iExplorer
 
         /// <summary>
         /// A lone backup root starts a new backup. Any other selection refreshes each item and its
-        /// parent. An empty selection refreshes the current directory. This expects ParentNode to
-        /// be set on selected items, and _currentDirectoryFSI to be set when nothing is selected.
+        /// parent. An empty selection refreshes the current directory, if one is set. This expects
+        /// ParentNode to be set on selected items.
         /// </summary>
         private void mi_Refresh_Click(object sender, System.Windows.RoutedEventArgs e)
         {
@@ -114,7 +117,7 @@ namespace iExplorer
                 }
 
             }
-            else
+            else if (this._currentDirectoryFSI != null)
             {
                 this._currentDirectoryFSI.RefreshChildren();
                 this._currentDirectoryFSI.RefreshUI();
@@ -281,22 +284,33 @@ namespace iExplorer
             this._currentDirectoryFSI = currentDirectoryFSI;
 
             // Cleared first so the standard items can be added again without already having a
-            // parent.
+            // parent. Lent items go back to their own menu.
+            while (this._lendingContextMenu != null && _sharedFSIContextMenu.Items.Count > 0)
+            {
+                object menuItem = _sharedFSIContextMenu.Items[0];
+                _sharedFSIContextMenu.Items.RemoveAt(0);
+                this._lendingContextMenu.Items.Add(menuItem);
+            }
+            this._lendingContextMenu = null;
             _sharedFSIContextMenu.Items.Clear();
 
             if(selectedFSIs.Count == 1)
             {
                 IEFileSystemItem fsi = selectedFSIs[0];
 
-                // An item that supplies its own menu gets that menu's items copied in. The
-                // standard items appear only when the item's menu is the shared one. A null menu
-                // leaves the list empty, and the menu is then hidden.
+                // An item that supplies its own menu lends that menu's items, moved in since an
+                // element belongs to one menu only. The standard items appear only when the item's
+                // menu is the shared one. A null menu leaves the list empty, and the menu is then
+                // hidden.
                 if(fsi.ContextMenu != _sharedFSIContextMenu)
                 {
                     if (fsi.ContextMenu != null)
                     {
-                        foreach (System.Windows.Controls.MenuItem menuItem in fsi.ContextMenu.Items)
+                        this._lendingContextMenu = fsi.ContextMenu;
+                        while (this._lendingContextMenu.Items.Count > 0)
                         {
+                            object menuItem = this._lendingContextMenu.Items[0];
+                            this._lendingContextMenu.Items.RemoveAt(0);
                             _sharedFSIContextMenu.Items.Add(menuItem);
                         }
 

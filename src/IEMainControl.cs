@@ -46,7 +46,10 @@ namespace iExplorer
         {
             get
             {
-                this.SetupSearchBox(true, "Search iBrowse");
+                if (string.IsNullOrEmpty(this.tb_Search.Text))
+                {
+                    this.SetupSearchBox(true, "Search iBrowse");
+                }
                 return this._explorerControl;
             }
         }

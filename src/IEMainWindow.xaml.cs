@@ -26,10 +26,12 @@ namespace iExplorer {
         public readonly IEMainControl iEMainControl1;
         public readonly IEConnectDeviceScreen iEConnectDevice;
         private bool _doNotReshowConnectDeviceScreen = false;
+        // Kept by Activated and Deactivated, since IsActive can be read only on the window's thread.
+        private volatile bool _isActiveWindow = false;
 
         public bool IsActiveWindow {
             get {
-                return this.mainWindow.IsActive;
+                return this._isActiveWindow;
             }
         }
 
@@ -149,6 +151,8 @@ namespace iExplorer {
             this.ieModalDialog1.SetParent(this.ModalDialogParent);
 
             this.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
+            this.Activated += (s, a) => { this._isActiveWindow = true; };
+            this.Deactivated += (s, a) => { this._isActiveWindow = false; };
 
             this.iEBottomBarControl1.MainWindow = this;
             iEMainControl1 = new IEMainControl(this);
@@ -254,6 +258,8 @@ namespace iExplorer {
 
         protected override void OnClosed(EventArgs e) {
             CloseWindowAndExitAppIfNoDisksAreMounted();
+            AppDomain.CurrentDomain.UnhandledException -= new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
+            base.OnClosed(e);
         }
 
         public static List<IEMainWindow> AllWindows {
@@ -296,7 +302,7 @@ namespace iExplorer {
         }
 
         private void ExecutedNewWindowCommand(object sender, ExecutedRoutedEventArgs e) {
-            IEMainWindow.OpenNewWindow();
+            IEMainWindow.OpenNewWindow().DisplayOrHideConnectDeviceScreen();
         }
 
         private void CanExecuteNewWindowCommand(object sender, CanExecuteRoutedEventArgs e) {
@@ -484,8 +490,8 @@ namespace iExplorer {
             foreach (IEFileSystemItem aDevice in IERootFSI.SharedInstance.Children) {
                 if (aDevice.FSIType == FSItemType.Device) {
                     IEMainWindow.ActiveWindow.SelectedFSIDirectory = aDevice;
+                    break;
                 }
-                break;
             }
         }
 

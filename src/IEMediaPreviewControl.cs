@@ -43,6 +43,11 @@ namespace iExplorer
         /// </summary>
         bool _settingMVASize = false;
 
+        /// <summary>
+        /// Set while audio is previewed, so the view area keeps its 20-pixel strip.
+        /// </summary>
+        bool _isAudioPreview = false;
+
         IEFileSystemItem _currentFSI;
 
         public IEMediaPreviewControl()
@@ -74,7 +79,7 @@ namespace iExplorer
             {
                 this._settingMVASize = true;
                 this.Dispatcher.Invoke(new Action(() => {
-                    grid_MediaViewArea.Height = grid_MediaViewArea.ActualWidth * _aspectRatio;
+                    grid_MediaViewArea.Height = _isAudioPreview ? 20 : grid_MediaViewArea.ActualWidth * _aspectRatio;
                 }));
                 this._settingMVASize = false;
             }
@@ -82,7 +87,7 @@ namespace iExplorer
 
         private void mediaElement_MediaFailed(object sender, ExceptionRoutedEventArgs e)
         {
-            MessageBox.Show(string.Format("Unable to open file for a preview. {0}", e.ToString()));
+            MessageBox.Show(string.Format("Unable to open file for a preview. {0}", e.ErrorException.Message));
         }
 
         internal void SetParentPreviewControl(IEPreviewControl parent)
@@ -305,6 +310,8 @@ namespace iExplorer
             System.Console.WriteLine("_SetMediaElementVisible( **  {0}  ** )", pt.ToString());
             this.Dispatcher.BeginInvoke(new Action(() =>
             {
+                _isAudioPreview = (pt == IEPreviewType.Audio || pt == IEPreviewType.Voicemail);
+                grid_MediaViewArea_SizeChanged(null, null);
                 switch (pt)
                 {
                     case IEPreviewType.Video: //video

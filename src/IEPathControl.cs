@@ -26,10 +26,9 @@ namespace iExplorer
         /// </summary>
         static List<IEPathControl> _allInstances = new List<IEPathControl>();
         /// <summary>
-        /// Shared by all instances, so the local computer root is added at most once, to whichever
-        /// bar's queued action runs first.
+        /// Set once this bar has the local computer root, so it is added to each bar at most once.
         /// </summary>
-        static bool hasAddedLocalRoot = false;
+        bool hasAddedLocalRoot = false;
 
         /// <summary>
         /// Set while code changes the bar's path, so bar_SelectedBreadcrumbChanged ignores the
@@ -44,6 +43,10 @@ namespace iExplorer
         {
             InitializeComponent();
             lock (_allInstances) { _allInstances.Add(this); }
+            // A bar is out of the list while unloaded, as when its window closes, so a closed
+            // window's bar is freed and gets no more updates.
+            this.Unloaded += (s, e) => { lock (_allInstances) { _allInstances.Remove(this); } };
+            this.Loaded += (s, e) => { lock (_allInstances) { if (!_allInstances.Contains(this)) _allInstances.Add(this); } };
             // Each bar starts at the shared file system root.
             bar.Root = IEFileSystemItem.Root;
             
@@ -264,15 +267,16 @@ namespace iExplorer
 
         public static void AddLocalRootFSI(IELocalRootFSI localRootFSI)
         {
+            lock (_allInstances)
             foreach (var pc in _allInstances)
             {                
                 // Each bar's items belong to that bar's dispatcher thread, so the change is queued
                 // there and callers may be on any thread.
                 pc.Dispatcher.BeginInvoke(new Action( () => 
                 {
-                    if (!hasAddedLocalRoot)
+                    if (!pc.hasAddedLocalRoot)
                     {
-                        hasAddedLocalRoot = true;
+                        pc.hasAddedLocalRoot = true;
                         pc.bar.RootItem.Items.Add(localRootFSI);
                     }
                     return;
@@ -282,6 +286,7 @@ namespace iExplorer
 
         public static void AddRootItemWithDevice(IEDeviceRootFSI deviceFSI)
         {
+            lock (_allInstances)
             foreach (var pc in _allInstances)
             {
                 pc.Dispatcher.BeginInvoke(new Action(() => 
@@ -294,6 +299,7 @@ namespace iExplorer
 
         public static void RemoveDeviceRootItem(IEDeviceRootFSI devRootFSI)
         {
+            lock (_allInstances)
             foreach(var pc in _allInstances)
             {
                 pc.Dispatcher.BeginInvoke(new Action( () => 

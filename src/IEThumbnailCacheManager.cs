@@ -65,7 +65,8 @@ namespace iExplorer
 
         /// <summary>
         /// Takes from the front under the lock. Because new items go in at index 0, the most
-        /// recently requested item is made first.
+        /// recently requested item is made first. An empty queue marks the worker paused under
+        /// the same lock, so a request queued after it starts a new thread.
         /// </summary>
         private IEFileSystemItem pullNextFSIOffQueue()
         {
@@ -77,6 +78,10 @@ namespace iExplorer
                 {
                     fsi = queue[0];
                     queue.Remove(fsi);
+                }
+                else
+                {
+                    b_isPaused = true;
                 }
             }
 
@@ -100,9 +105,12 @@ namespace iExplorer
                 fsi = pullNextFSIOffQueue();
             }
 
-            // Marked paused once the queue is empty or the app is exiting, so the next request
-            // starts a new thread.
-            b_isPaused = true;
+            // Marked paused also when the app is exiting, so the next request starts a new
+            // thread. An empty queue was marked under its lock, and another worker may run now.
+            if (fsi != null)
+            {
+                b_isPaused = true;
+            }
         }
 
 
@@ -162,11 +170,16 @@ namespace iExplorer
                     fsi.SpecialIconStatus = IESpecialIconStatus.NotAvailable;
                 }
 
-                if (b_isPaused)
+                // Checked and cleared under the queue lock, so only one worker is started.
+                lock(queue)
                 {
-                    Thread thumbnailProcessingThread = new Thread(this.processQueue);
-                    thumbnailProcessingThread.Name = "ThumbnailCacheManagerThread";
-                    thumbnailProcessingThread.Start();
+                    if (b_isPaused)
+                    {
+                        b_isPaused = false;
+                        Thread thumbnailProcessingThread = new Thread(this.processQueue);
+                        thumbnailProcessingThread.Name = "ThumbnailCacheManagerThread";
+                        thumbnailProcessingThread.Start();
+                    }
                 }
             }
         }

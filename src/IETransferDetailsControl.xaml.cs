@@ -17,8 +17,8 @@ namespace iExplorer
         private readonly IEMainControl _ParentControl;
         private static List<IETransferDetailsControl> _allInstances = new List<IETransferDetailsControl>();
         /// <summary>
-        /// A flattened list of every action and its direct sub-actions, shared as the ItemsSource
-        /// of all grids. Entries are only ever appended.
+        /// A flattened list of every action and its direct sub-actions, copied into each grid's
+        /// own ItemsSource on its UI thread. Entries are only ever appended.
         /// </summary>
         private static List<Actions.IEAction> CompleteActionList = new List<Actions.IEAction>();
         
@@ -42,22 +42,24 @@ namespace iExplorer
 
         public void Update()
         {
-            // Posted to the dispatcher because UpdateAllInstances may run off the UI thread.
-            // List<T> raises no change events, so later calls must call Refresh for the grid to
-            // see new rows.
+            // Posted to the dispatcher because UpdateAllInstances may run off the UI thread, which
+            // is why the grid reads its own copy. List<T> raises no change events, so later calls
+            // append the new entries and call Refresh for the grid to see new rows.
             this.Dispatcher.BeginInvoke((ThreadStart)delegate()
                                                      {
                                                          if (this.iEActionDataGrid.ItemsSource == null)
                                                          {
                                                              lock (CompleteActionList)
                                                              {
-                                                                 this.iEActionDataGrid.ItemsSource = CompleteActionList;
+                                                                 this.iEActionDataGrid.ItemsSource = new List<Actions.IEAction>(CompleteActionList);
                                                              }
                                                          }
                                                          else
                                                          {
                                                              lock (CompleteActionList)
                                                              {
+                                                                 List<Actions.IEAction> shownActions = (List<Actions.IEAction>)this.iEActionDataGrid.ItemsSource;
+                                                                 shownActions.AddRange(CompleteActionList.Skip(shownActions.Count));
                                                                  this.iEActionDataGrid.Items.Refresh();
                                                              }
                                                          }
