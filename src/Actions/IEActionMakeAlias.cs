@@ -20,8 +20,8 @@ namespace iExplorer.Actions
 
         public override void StartAction()
         {
-            // Running it from the queue throws; RunQueue catches the exception, logs it and ends
-            // its loop.
+            // Running it from the queue throws; RunQueue logs the exception, marks this action
+            // finished and goes on with the queue.
             throw new NotSupportedException("Creating aliases is not supported.");
         }
 
