@@ -7,16 +7,13 @@ using System.Windows.Markup;
 
 namespace iExplorer
 {
-    // Token: 0x0200004F RID: 79
     internal class IEQuickLookHUD : Window, IComponentConnector
     {
-        // Token: 0x060004D4 RID: 1236 RVA: 0x0001E2BA File Offset: 0x0001C4BA
         public IEQuickLookHUD()
         {
             this.InitializeComponent();
         }
 
-        // Token: 0x060004D5 RID: 1237 RVA: 0x0001E2C8 File Offset: 0x0001C4C8
         [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
         [DebuggerNonUserCode]
         public void InitializeComponent()
@@ -30,7 +27,6 @@ namespace iExplorer
             Application.LoadComponent(this, resourceLocator);
         }
 
-        // Token: 0x060004D6 RID: 1238 RVA: 0x00002A88 File Offset: 0x00000C88
         [DebuggerNonUserCode]
         [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
         [EditorBrowsable(EditorBrowsableState.Never)]

@@ -6,7 +6,6 @@ namespace iExplorer
 {
     internal class SearchTextInputToVisibilityConverter : IMultiValueConverter
     {
-        // Token: 0x0600062D RID: 1581 RVA: 0x0002B64C File Offset: 0x0002984C
         public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             // Expects at least two values. Any that is not a bool, such as an unset binding, skips
