@@ -1,11 +1,5 @@
-using System;
-using System.CodeDom.Compiler;
-using System.ComponentModel;
-using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
-using iExplorer.Utilities;
 using IEExplorerViewMode = iExplorer.Utilities.MPUtilities.IEExplorerViewMode;
 
 namespace iExplorer
@@ -28,35 +22,35 @@ namespace iExplorer
 
         private void btn_LargeIcons_Click(object sender, RoutedEventArgs e)
         {
-            this.sli_View.Value = 5.0;
+            this.sli_View.Value = (int)viewTypeSliderValues.LargeIcons;
             this.sli_View.Focus();
             this.mainControl.CloseViewTypePopup();
         }
 
         private void btn_MediumIcons_Click(object sender, RoutedEventArgs e)
         {
-            this.sli_View.Value = 4.0;
+            this.sli_View.Value = (int)viewTypeSliderValues.MediumIcons;
             this.sli_View.Focus();
             this.mainControl.CloseViewTypePopup();
         }
 
         private void btn_SmallIcons_Click(object sender, RoutedEventArgs e)
         {
-            this.sli_View.Value = 3.0;
+            this.sli_View.Value = (int)viewTypeSliderValues.SmallIcons;
             this.sli_View.Focus();
             this.mainControl.CloseViewTypePopup();
         }
 
         private void btn_Details_Click(object sender, RoutedEventArgs e)
         {
-            this.sli_View.Value = 2.0;
+            this.sli_View.Value = (int)viewTypeSliderValues.Details;
             this.sli_View.Focus();
             this.mainControl.CloseViewTypePopup();
         }
 
         private void btn_Tiles_Click(object sender, RoutedEventArgs e)
         {
-            this.sli_View.Value = 1.0;
+            this.sli_View.Value = (int)viewTypeSliderValues.Tiles;
             this.sli_View.Focus();
             this.mainControl.CloseViewTypePopup();
         }
@@ -65,21 +59,21 @@ namespace iExplorer
         {
             if (this.mainControl != null)
             {
-                switch ((int)this.sli_View.Value)
+                switch ((viewTypeSliderValues)this.sli_View.Value)
                 {
-                    case 1:
+                    case viewTypeSliderValues.Tiles:
                         this.mainControl.ChangeViewType(IEExplorerViewMode.Tiles);
                         return;
-                    case 2:
+                    case viewTypeSliderValues.Details:
                         this.mainControl.ChangeViewType(IEExplorerViewMode.Details);
                         return;
-                    case 3:
+                    case viewTypeSliderValues.SmallIcons:
                         this.mainControl.ChangeViewType(IEExplorerViewMode.SmallIcons);
                         return;
-                    case 4:
+                    case viewTypeSliderValues.MediumIcons:
                         this.mainControl.ChangeViewType(IEExplorerViewMode.MediumIcons);
                         return;
-                    case 5:
+                    case viewTypeSliderValues.LargeIcons:
                         this.mainControl.ChangeViewType(IEExplorerViewMode.LargeIcons);
                         return;
                     default:

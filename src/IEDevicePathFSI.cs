@@ -303,13 +303,11 @@ namespace iExplorer {
 
 				// Temporarily, set hidden for all dot files, till we come up with another way.
 				if (this.RelativePath.Length > 0 && this.RelativePath[0] == '.') {
-					// 2 is the Windows hidden attribute, and 0x10 below is the directory
-					// attribute.
-					fileAttribs |= 2;
+					fileAttribs |= (uint)FileAttributes.Hidden;
 				}
 
 				if(this.IsDirectory) {
-					fileAttribs |= 0x10;
+					fileAttribs |= (uint)FileAttributes.Directory;
 				}
 
 				return fileAttribs;

@@ -81,7 +81,7 @@ namespace iExplorer
 
                     Delay.VirtualFileDataObject.FileDescriptor playholderFD = new Delay.VirtualFileDataObject.FileDescriptor
                     {
-                        Name = System.IO.Path.Combine(parentChildPath, "iedrag.iexplorer-temp"),
+                        Name = System.IO.Path.Combine(parentChildPath, IEFileSystemDropWatcher.FSW_DRAG_NAME),
                         StreamContents = childFSI.WriteStream
                     };
                     fileDescriptorsList.Add(playholderFD);

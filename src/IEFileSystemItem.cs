@@ -419,7 +419,7 @@ namespace iExplorer
         {
             get
             {
-                LogViewer.LogEvent(1,
+                LogViewer.LogEvent(LogViewerEventTypes.ERROR,
                     "IEFileSystemItem: base method (" + MethodBase.GetCurrentMethod() + ") called, but it does nothing.");
                 return false;
             }
@@ -650,7 +650,7 @@ namespace iExplorer
 
         public virtual void RefreshChildren()
         {
-            LogViewer.LogEvent(1,
+            LogViewer.LogEvent(LogViewerEventTypes.ERROR,
                 "IEFileSystemItem: base method (" + MethodBase.GetCurrentMethod() + ") called, but it does nothing.");
         }
         /// <summary>
@@ -667,7 +667,7 @@ namespace iExplorer
 
         public virtual void AddChildNode(IEFileSystemItem thisChild)
         {
-            LogViewer.LogEvent(1,
+            LogViewer.LogEvent(LogViewerEventTypes.ERROR,
                 "IEFileSystemItem: base method (" + MethodBase.GetCurrentMethod() + ") called, but it does nothing.");
         }
 

@@ -63,7 +63,7 @@ namespace iExplorer
             }
             catch (Exception ex)
             {
-                LogViewer.LogEvent(0, string.Format("IELocalFSI() - caught exception: {0}", ex.ToString()));
+                LogViewer.LogEvent(LogViewerEventTypes.NORMAL, string.Format("IELocalFSI() - caught exception: {0}", ex.ToString()));
             }
 
             if ((_fileAttributes & System.IO.FileAttributes.Directory) == System.IO.FileAttributes.Directory)
@@ -369,7 +369,7 @@ namespace iExplorer
             }
             catch (ArgumentException)
             {
-                LogViewer.LogEvent(1, @"Possible invalid path chars in " + this.FullPath + " or " + sourceFSI.FileNameForDragging);
+                LogViewer.LogEvent(LogViewerEventTypes.ERROR, @"Possible invalid path chars in " + this.FullPath + " or " + sourceFSI.FileNameForDragging);
             }
             catch (NullReferenceException nrex)
             {

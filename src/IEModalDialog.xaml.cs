@@ -1,16 +1,11 @@
 using System;
-using System.CodeDom.Compiler;
-using System.ComponentModel;
-using System.Diagnostics;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
 using MPCrashReporter;
-using iExplorer;
 
 namespace iExplorer
 {
@@ -34,15 +29,15 @@ namespace iExplorer
         {
             if (uiel == null)
             {
-                LogViewer.LogEvent(1, "ShowCustomDialog - UIElement is null");
+                LogViewer.LogEvent(LogViewerEventTypes.ERROR, "ShowCustomDialog - UIElement is null");
             }
             if (btnDone == null)
             {
-                LogViewer.LogEvent(1, "ShowCustomDialog - btnDone is null");
+                LogViewer.LogEvent(LogViewerEventTypes.ERROR, "ShowCustomDialog - btnDone is null");
             }
             if (this._parent == null)
             {
-                LogViewer.LogEvent(1, "ShowCustomDialog - _parent is null");
+                LogViewer.LogEvent(LogViewerEventTypes.ERROR, "ShowCustomDialog - _parent is null");
             }
             var previewVis = System.Windows.Visibility.Hidden;
             var dispatcher = IEMainControl.ActiveMainControl.previewControl.ctrl_mediaPreviewControl.Dispatcher;
