@@ -12,10 +12,9 @@ namespace iExplorer {
 		/// Only one instance may exist, and a second construction throws. The instance is
 		/// registered before the backups are listed.
 		/// </summary>
-		public IEBackupAccessFSI(IEFileSystemItem prnt) : base(prnt, FSItemType.LocalBackupRoot, true) {
+		public IEBackupAccessFSI(IEFileSystemItem parent) : base(parent, FSItemType.LocalBackupRoot, true) {
 			if(_sharedInstance != null) {
-				Exception e = new Exception("Tried to initialize IEBackupAccessFSI twice, this is a singleton, there can be only one.");
-				throw e;
+				throw new Exception("Tried to initialize IEBackupAccessFSI twice, this is a singleton, there can be only one.");
 			}
 			_sharedInstance = this;
 

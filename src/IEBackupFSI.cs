@@ -203,7 +203,7 @@ namespace iExplorer
                     {
                         MPUtilities.OpenWebpageURL("https://www.selmelin.example/faq.php" + MPUtilities.utmString() + "&program=iBrowse+(PC)");
                     }
-                    this._lastRefreshChildrenDate = new DateTime?(DateTime.Now);
+                    this._lastRefreshChildrenDate = DateTime.Now;
                     return;
                 }
                 // The overlay is shown only when work is queued. OnBackupCompleted hides it.
@@ -221,7 +221,7 @@ namespace iExplorer
                 {
                     backup.ParseAsync(MPDeviceBackup.DefaultBasePath, this);
                 }
-                this._lastRefreshChildrenDate = new DateTime?(DateTime.Now);
+                this._lastRefreshChildrenDate = DateTime.Now;
             });
         }
 
@@ -286,11 +286,9 @@ namespace iExplorer
 
         public void OnBackupCompleted(MPDeviceBackup backup)
         {
-            MPDeviceBackup b = this.Backup;
-
             // Callbacks for a different backup object don't touch the children, but the overlay
             // below is still hidden.
-            if (b == backup)
+            if (this.Backup == backup)
             {
                 // Domain names are read before the dispatch. Each domain becomes a root node with
                 // path "/", which IEBackupPathFSI displays under the domain's name.
@@ -398,7 +396,7 @@ namespace iExplorer
             {
                 // Always reports the last backup date. Values passed to the setter go to the base
                 // but are never read back here.
-                return new DateTime?(this._backup.LastBackupDate);
+                return this._backup.LastBackupDate;
             }
             set
             {

@@ -85,10 +85,8 @@ namespace iExplorer
                             {
                                 this._children.RemoveAt(0);
                             }
-                            string[] array = itemChildren;
-                            for (int i = 0; i < array.Length; i++)
+                            foreach (string childName in itemChildren)
                             {
-                                string childName = array[i];
                                 // Children share this node's domain, and their names come straight
                                 // from the backup listing.
                                 IEBackupPathFSI childFSI = new IEBackupPathFSI(this, this._domainName, childName);
@@ -99,7 +97,7 @@ namespace iExplorer
                     }
                 });
                 this._childrenAreLoaded = IEFileSystemItem.IEFSIChildrenLoadingStatus.Loaded;
-                this._lastRefreshChildrenDate = new DateTime?(DateTime.Now);
+                this._lastRefreshChildrenDate = DateTime.Now;
             }
         }
 
@@ -154,7 +152,7 @@ namespace iExplorer
                 {
                     return this.LocalFSI.FileLength;
                 }
-                return default(ulong?);
+                return null;
             }
             set
             {

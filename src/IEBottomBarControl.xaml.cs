@@ -76,7 +76,7 @@ namespace iExplorer
                                                                                                                         }
 
                                                                                                                         bbc.lbl_busyStatus.Content = message;
-                                                                                                                        bbc.pb_top.Visibility = (Visibility)topProgressBarVisibility;
+                                                                                                                        bbc.pb_top.Visibility = topProgressBarVisibility;
 
                                                                                                                         bbc.pb_top.Maximum = 100;
                                                                                                                         bbc.pb_top.Minimum = 0;

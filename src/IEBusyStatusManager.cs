@@ -24,7 +24,7 @@ namespace iExplorer
                     _sharedInstance = new IEBusyStatusManager();
                 }
 
-                return (IEBusyStatusManager)_sharedInstance;
+                return _sharedInstance;
             }
         }
 

@@ -18,16 +18,12 @@ namespace iExplorer
         // shared menu is rebuilt.
         private ContextMenu _lendingContextMenu;
 
-        /// <summary>
-        /// These are readonly and assigned in the private constructor, which replaces the null
-        /// initializers.
-        /// </summary>
-        private readonly MenuItem mi_Refresh = null;
-        private readonly MenuItem mi_Delete = null;
-        private readonly MenuItem mi_NewFolder = null;
-        private readonly MenuItem mi_AddFiles = null;
-        private readonly MenuItem mi_ExportToDestination = null;
-        private readonly MenuItem mi_ViewInExplorer = null;
+        private readonly MenuItem mi_Refresh;
+        private readonly MenuItem mi_Delete;
+        private readonly MenuItem mi_NewFolder;
+        private readonly MenuItem mi_AddFiles;
+        private readonly MenuItem mi_ExportToDestination;
+        private readonly MenuItem mi_ViewInExplorer;
 
         private static IEContextMenuManager _sharedInstance;
 
@@ -251,7 +247,7 @@ namespace iExplorer
         public static void UpdateContextMenuWithFSI(IEFileSystemItem selectedFSI, IEFileSystemItem currentDirectoryFSI)
         {
             // Read only for the side effect of creating _sharedInstance before it is used below.
-            ContextMenu menuInstance = IEContextMenuManager.SharedFSIContextMenu;
+            _ = IEContextMenuManager.SharedFSIContextMenu;
 
             List<IEFileSystemItem> fsiList = new List<IEFileSystemItem>();
 
@@ -267,7 +263,7 @@ namespace iExplorer
 
         public static void UpdateContextMenuWithFSI(List<IEFileSystemItem> selectedFSIs, IEFileSystemItem currentDirectoryFSI)
         {
-            ContextMenu menuInstance = IEContextMenuManager.SharedFSIContextMenu;
+            _ = IEContextMenuManager.SharedFSIContextMenu;
 
             _sharedInstance.UpdateContextMenuInstanceWithFSI(selectedFSIs, currentDirectoryFSI);
 

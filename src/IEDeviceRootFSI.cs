@@ -154,26 +154,22 @@ namespace iExplorer
         /// Compares against RootDirectory.Name, such as "E:\", so only drive-based devices can
         /// match. Throws on null and returns null when nothing matches.
         /// </summary>
-        public static IEDeviceRootFSI GetDeviceRootWithDriveName(string dName)
+        public static IEDeviceRootFSI GetDeviceRootWithDriveName(string driveName)
         {
-            if (dName == null)
+            if (driveName == null)
             {
                 throw new Exception("Drive info can't be null");
             }
             IEDeviceRootFSI deviceRootWithPath = null;
-            using (IEnumerator<IEFileSystemItem> enumerator = IERootFSI.SharedInstance.Children.GetEnumerator())
+            foreach (IEFileSystemItem item in IERootFSI.SharedInstance.Children)
             {
-                while (enumerator.MoveNext())
+                if (item.FSIType == FSItemType.Device)
                 {
-                    IEFileSystemItem item = enumerator.Current;
-                    if (item.FSIType == FSItemType.Device)
+                    IEDeviceRootFSI deviceFSI = item as IEDeviceRootFSI;
+                    if (deviceFSI != null && deviceFSI._driveInfo != null && driveName == deviceFSI._driveInfo.RootDirectory.Name)
                     {
-                        IEDeviceRootFSI deviceFSI = item as IEDeviceRootFSI;
-                        if (deviceFSI != null && deviceFSI._driveInfo != null && dName == deviceFSI._driveInfo.RootDirectory.Name)
-                        {
-                            deviceRootWithPath = deviceFSI;
-                            break;
-                        }
+                        deviceRootWithPath = deviceFSI;
+                        break;
                     }
                 }
             }

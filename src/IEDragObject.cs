@@ -116,7 +116,7 @@ namespace iExplorer
             {
                 fsiHashesStringList.Add(fsi.GetHashCode().ToString());
             }
-            string allHashes = (String.Join(",", fsiHashesStringList));
+            string allHashes = String.Join(",", fsiHashesStringList);
             vfDataObject.SetData((short)DataFormats.GetDataFormat(CFSTR_FSI_HASH_ARRAY).Id, System.Text.Encoding.Default.GetBytes(allHashes));
 
             return Delay.VirtualFileDataObject.DoDragDrop(dragSource, vfDataObject, DragDropEffects.All);
@@ -125,8 +125,7 @@ namespace iExplorer
         public static List<IEFileSystemItem> ConvertFSIHashArrayDataToList(MemoryStream hashedFSIMemStream)
         {
             string[] hashStrings = System.Text.Encoding.UTF8.GetString(hashedFSIMemStream.ToArray()).Split(',');
-            List<IEFileSystemItem> arrayOfFSIRequested = IEFileSystemItem.GetFSIWithHashStrings(hashStrings);
-            return arrayOfFSIRequested;
+            return IEFileSystemItem.GetFSIWithHashStrings(hashStrings);
         }
 
         private IEFileSystemItem _fsi;

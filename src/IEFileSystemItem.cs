@@ -924,8 +924,8 @@ namespace iExplorer
             {
                 if (FSIType == FSItemType.DevicePath)
                 {
-                    String relPath = this.FullPath;
-                    if (relPath == null)
+                    String fullPath = this.FullPath;
+                    if (fullPath == null)
                     {
                         return null;
                     }
@@ -933,8 +933,7 @@ namespace iExplorer
                     {
                         // Both branches yield FullPath's text. String.Copy returns a separate
                         // string instance with the same contents.
-                        string dosPath = String.Copy(this.FullPath);
-                        return dosPath;
+                        return String.Copy(this.FullPath);
                     }
                 }
                 else
@@ -1167,7 +1166,7 @@ namespace iExplorer
                 throw new Exception("This should be handled by iEActions");
             }
 
-            IEFileSystemItem file = this.CopyFileNodeIntoChildren(sourceFSI, transferActionType, overwriteWithoutPrompt, out overwriteAll, incrementIfNeeded);
+            this.CopyFileNodeIntoChildren(sourceFSI, transferActionType, overwriteWithoutPrompt, out overwriteAll, incrementIfNeeded);
         }
 
         /// <summary>
@@ -1963,8 +1962,7 @@ namespace iExplorer
 			}
 			
 			// Returns null when the nearest Device item is not an IEDeviceRootFSI.
-			IEDeviceRootFSI deviceFSI = curFSI as IEDeviceRootFSI;
-			return deviceFSI;
+			return curFSI as IEDeviceRootFSI;
 		}
 
         public virtual System.Windows.Controls.ContextMenu ContextMenu

@@ -431,7 +431,7 @@ namespace iExplorer
 
         public override IEFileSystemItem MoveWithNewFullPath(string newFullPath)
         {
-            IEFileSystemItem oldParent = this.ParentNode as IEFileSystemItem;
+            IEFileSystemItem oldParent = this.ParentNode;
             
             // Paths may arrive with forward slashes, as on the device, and Windows file calls here
             // expect backslashes.
@@ -453,7 +453,7 @@ namespace iExplorer
                 // The destination parent is found from the top-most node by the new directory
                 // path; both parents are refreshed so the item leaves the old list and appears in
                 // the new one.
-                IEFileSystemItem newParent = this.DefaultTopMostNode().GetChildWithPath(System.IO.Path.GetDirectoryName(newFullPath)) as IEFileSystemItem;
+                IEFileSystemItem newParent = this.DefaultTopMostNode().GetChildWithPath(System.IO.Path.GetDirectoryName(newFullPath));
 
                 newParent.RefreshChildren();
                 oldParent.RefreshChildren();

@@ -61,13 +61,13 @@ namespace iExplorer
         {
             get
             {
-                IEMainControl iEMainControl = null;
+                IEMainControl mainControl = null;
                 IEMainWindow activeWindow = IEMainWindow.ActiveWindow;
                 if (activeWindow != null)
                 {
-                    iEMainControl = activeWindow.iEMainControl1;
+                    mainControl = activeWindow.iEMainControl1;
                 }
-                return iEMainControl;
+                return mainControl;
             }
         }
 

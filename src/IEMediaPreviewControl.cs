@@ -186,9 +186,9 @@ namespace iExplorer
         /// </summary>
         private void LoadCachedFileForPreview()
         {
-            if (_currentFSI.FileLength < MAX_PREVIEW_SIZE && _currentFSI.FileLength != null && _currentFSI.FileLength > 0 && _currentFSI.FileLength != null)
+            if (_currentFSI.FileLength < MAX_PREVIEW_SIZE && _currentFSI.FileLength != null && _currentFSI.FileLength > 0)
             {
-                string s = _currentFSI.CachedFilePath;
+                _ = _currentFSI.CachedFilePath;
                 PreviewFSI(_currentFSI);
             }
         }

@@ -17,7 +17,7 @@ namespace iExplorer
         public IEModalDialog()
         {
             this.InitializeComponent();
-            base.Visibility = Visibility.Hidden;
+            this.Visibility = Visibility.Hidden;
         }
 
         public void SetParent(UIElement parent)

@@ -65,7 +65,7 @@ namespace iExplorer
 
         public static IEDeviceRootFSI AddDeviceItem(DriveInfo di)
         {
-            string busyStatus_LoadingDevice = string.Format("Loading Device...");
+            string busyStatus_LoadingDevice = "Loading Device...";
             IEBusyStatusManager.AddBusyStatusMessage(busyStatus_LoadingDevice);
 
             IEDeviceRootFSI deviceRoot = new IEDeviceRootFSI(di);
@@ -91,7 +91,7 @@ namespace iExplorer
             // the delegate has run.
             IEMainWindow.InvokeOnActiveOrNow(true, delegate
             {
-                deviceRoot = new IEDeviceRootFSI((IEFileSystemItem)IERootFSI.SharedInstance, device);
+                deviceRoot = new IEDeviceRootFSI(IERootFSI.SharedInstance, device);
                 IERootFSI.SharedInstance._children.Insert(0, deviceRoot);
                 if (IERootFSI.AllDeviceItems.Count == 1)
                 {
@@ -106,9 +106,9 @@ namespace iExplorer
         /// <summary>
         /// Does nothing when no drive-based device has that name.
         /// </summary>
-        public static void RemoveDeviceWithDriveName(string dName)
+        public static void RemoveDeviceWithDriveName(string driveName)
         {
-            IEDeviceRootFSI devRootFSI = IEDeviceRootFSI.GetDeviceRootWithDriveName(dName);
+            IEDeviceRootFSI devRootFSI = IEDeviceRootFSI.GetDeviceRootWithDriveName(driveName);
             if (devRootFSI != null)
             {
                 IERootFSI.RemoveDeviceRootFSI(devRootFSI);

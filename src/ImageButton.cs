@@ -20,11 +20,11 @@ namespace iExplorer
             // would be skipped.
             get
             {
-                return (ImageSource)base.GetValue(ImageButton.ImageSourceProperty);
+                return (ImageSource)GetValue(ImageSourceProperty);
             }
             set
             {
-                base.SetValue(ImageButton.ImageSourceProperty, value);
+                SetValue(ImageSourceProperty, value);
             }
         }
     }

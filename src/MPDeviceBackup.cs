@@ -409,7 +409,7 @@ namespace iExplorer
                 if (_hasCheckedIfPhoneType == false)
                 {
                     // ensure we're all parsed if we haven't been yet
-                    string dummyName = this.ShortDisplayName;
+                    _ = this.ShortDisplayName;
 
                     // then check to see if this is a phone
                     if ((_phoneNumber != null) && (_phoneNumber.Length > 0))
@@ -933,8 +933,7 @@ namespace iExplorer
                
                 // use binary plist to handle encoding for us so we don't have to worry
                 // about the string being UTF8 or whatever
-                BinaryPlist plist;
-                plist = new BinaryPlist();
+                BinaryPlist plist = new BinaryPlist();
                 // Load is outside the try below, so an exception here leaves this method instead
                 // of returning false.
                 plist.Load(manifestFilePath);
@@ -1281,7 +1280,7 @@ namespace iExplorer
                 _fileModTimer.Stop();
                 // A new delegate built from the same instance and method compares equal, so this
                 // detaches the original handler.
-                _fileModTimer.Elapsed -= new ElapsedEventHandler(TimerUpdateFile); ;
+                _fileModTimer.Elapsed -= new ElapsedEventHandler(TimerUpdateFile);
                 _fileModTimer = null;
             }
 

@@ -34,7 +34,7 @@ namespace iExplorer.Actions
         {
             get
             {
-                return string.Format("Loading thumbnail(s)...");
+                return "Loading thumbnail(s)...";
             }
         }
     }

@@ -203,8 +203,7 @@ namespace iExplorer.Utilities
         internal static Brush ConvertColorStringToBrush(string color)
         {
             BrushConverter bc = new BrushConverter();
-            Brush brush = (Brush)bc.ConvertFromString("#" + color);
-            return brush;
+            return (Brush)bc.ConvertFromString("#" + color);
         }
 
         /// <summary>
@@ -212,10 +211,8 @@ namespace iExplorer.Utilities
         /// </summary>
         internal static string GetFileNameFromFullPath(string fullFilePath)
         {
-            string fileName = null;
             int start = fullFilePath.LastIndexOf("\\");
-            fileName = fullFilePath.Substring(start + 1);
-            return fileName;
+            return fullFilePath.Substring(start + 1);
         }
 
 
@@ -314,10 +311,8 @@ namespace iExplorer.Utilities
         /// </summary>
         internal static string getFileExtension(string fileName)
         {
-            string filename = fileName;
-            int pathend = filename.LastIndexOf('.');
-            filename = filename.Substring(pathend + 1);
-            return filename;
+            int dotIndex = fileName.LastIndexOf('.');
+            return fileName.Substring(dotIndex + 1);
         }
 
 
@@ -380,9 +375,8 @@ namespace iExplorer.Utilities
         /// </summary>
         public static DateTime ConvertSecondsFrom2001ToDateTime(double seconds)
         {
-            DateTime time1 = new DateTime(2001, 1, 1, 0, 0, 0);
-            DateTime time2 = time1.AddSeconds(seconds);
-            return time2;
+            DateTime baseDate = new DateTime(2001, 1, 1, 0, 0, 0);
+            return baseDate.AddSeconds(seconds);
         }
 
         /// <summary>
@@ -391,9 +385,8 @@ namespace iExplorer.Utilities
         /// </summary>
         public static DateTime ConvertSecondsFrom1970ToDateTime(double seconds)
         {
-            DateTime time1 = new DateTime(1970, 1, 1, 0, 0, 0);
-            DateTime time2 = time1.AddSeconds(seconds);
-            return time2;
+            DateTime baseDate = new DateTime(1970, 1, 1, 0, 0, 0);
+            return baseDate.AddSeconds(seconds);
         }
 
         /// <summary>
@@ -968,7 +961,7 @@ namespace iExplorer.Utilities
             // A major version below 6 covers every Windows release before Vista, not only XP.
             System.OperatingSystem OSInfo = System.Environment.OSVersion;
             System.Version OSVersion = OSInfo.Version;
-            return OSVersion.Major < 6 ? true : false;
+            return OSVersion.Major < 6;
         }
     }
 
@@ -1082,8 +1075,7 @@ namespace iExplorer.Utilities
         {
             if (dictObj.ContainsKey(key))
             {
-                object obj = dictObj[key];
-                return obj;
+                return dictObj[key];
             }
             return null;
         }
