@@ -152,10 +152,10 @@ namespace iExplorer
                     {
                         // check how many days it's been since the last backup (if the device is connected to the computer)
                         int numDaysSinceBackup = -1;
-                        string utf8DeviceBackupPath = System.IO.Path.Combine(MPDeviceBackup.DefaultBasePath, this.BackupRootFSI.GetDeviceRootFSI().Device.deviceID);
-                        if (System.IO.Directory.Exists(utf8DeviceBackupPath))
+                        string deviceBackupPath = System.IO.Path.Combine(MPDeviceBackup.DefaultBasePath, this.BackupRootFSI.GetDeviceRootFSI().Device.deviceID);
+                        if (System.IO.Directory.Exists(deviceBackupPath))
                         {
-                            DateTime? lastBackupDate = iExplorer.mbdbdump.mbdb.LastBackedupDate(utf8DeviceBackupPath);
+                            DateTime? lastBackupDate = iExplorer.mbdbdump.mbdb.LastBackedupDate(deviceBackupPath);
                             if (lastBackupDate.HasValue)
                             {
                                 DateTime lastBackupNonNull = lastBackupDate.Value;
@@ -264,7 +264,7 @@ namespace iExplorer
         /// </summary>
         public IEBackupPathFSI GetBackupPathFSI(string domain, string path)
         {
-            IEBackupPathFSI direcFSI = null;
+            IEBackupPathFSI domainFSI = null;
             if (this._childrenAreLoaded == IEFileSystemItem.IEFSIChildrenLoadingStatus.NotLoaded)
             {
                 this.RefreshChildren();
@@ -273,15 +273,15 @@ namespace iExplorer
             {
                 if (item.DisplayName == domain)
                 {
-                    direcFSI = (IEBackupPathFSI)item;
+                    domainFSI = (IEBackupPathFSI)item;
                     break;
                 }
             }
-            if (direcFSI == null)
+            if (domainFSI == null)
             {
                 return null;
             }
-            return (IEBackupPathFSI)direcFSI.FindGrandchildWithPath(new System.Collections.Generic.List<string>(path.Split(new char[] { '/' })));
+            return (IEBackupPathFSI)domainFSI.FindGrandchildWithPath(new System.Collections.Generic.List<string>(path.Split(new char[] { '/' })));
         }
 
         public void OnBackupCompleted(MPDeviceBackup backup)

@@ -90,7 +90,7 @@ namespace iExplorer
         /// Expects a fraction from 0 to 1, not a percentage. For example, 0.5 shows half full, and
         /// 50 shows the indeterminate animation.
         /// </summary>
-        public static void UpdateTopProressBar(double currentProgress)
+        public static void UpdateTopProgressBar(double currentProgress)
         {
             _currentProgressTopBarPercent = currentProgress;
 

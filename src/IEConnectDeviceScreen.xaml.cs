@@ -23,7 +23,7 @@ namespace iExplorer
         /// Timers.Timer raises Elapsed on a thread-pool thread. Stopping it makes it fire once,
         /// since it would otherwise repeat every 3000 ms.
         /// </summary>
-        private void t_Elapsed(object sender, ElapsedEventArgs e)
+        private void timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             //we have 3 seconds to find a device before we terminate the preloader
             var timer = ( Timer )sender;
@@ -43,7 +43,7 @@ namespace iExplorer
             var timer = new System.Timers.Timer(3000);
             // Each Loaded event creates another timer, and Loaded can fire again if the control is
             // re-added.
-            timer.Elapsed += new ElapsedEventHandler(t_Elapsed);
+            timer.Elapsed += new ElapsedEventHandler(timer_Elapsed);
             timer.Enabled = true;
             timer.Start();
         }

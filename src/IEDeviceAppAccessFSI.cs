@@ -136,8 +136,8 @@ namespace iExplorer
 				{
 					// When the ShowOnlyAppsWithFileAccess setting is off, all apps are shown. When
 					// it is on, only apps whose access is not None are shown.
-					bool showOnlyFileSharingApps = !iBrowse.Properties.Settings.Default.ShowOnlyAppsWithFileAccess;
-					List<IEFileSystemItem> appsToAdd = showOnlyFileSharingApps ? _allApps : _appsWithFileAccess;
+					bool showAllApps = !iBrowse.Properties.Settings.Default.ShowOnlyAppsWithFileAccess;
+					List<IEFileSystemItem> appsToAdd = showAllApps ? _allApps : _appsWithFileAccess;
 					_children.Clear();
 
 					foreach(IEFileSystemItem fsi in appsToAdd)

@@ -125,7 +125,7 @@ namespace iExplorer
 
         public void UpdateFileTransferProgress(double newPercentComplete)
         {
-            IEBusyStatusManager.UpdateTopProressBar(newPercentComplete);
+            IEBusyStatusManager.UpdateTopProgressBar(newPercentComplete);
         }
 
 

@@ -84,9 +84,9 @@ namespace iExplorer {
 				}
 				_childrenAreLoaded = IEFSIChildrenLoadingStatus.Loading;
 			}
-			string statusMessage2 = string.Format("Opening Directory {0}...", this.DisplayName);
-			IEBusyStatusManager.AddBusyStatusMessage(statusMessage2);
-			string statusMessage = string.Format("Loading {0}", this.DisplayName);
+			string openingStatusMessage = string.Format("Opening Directory {0}...", this.DisplayName);
+			IEBusyStatusManager.AddBusyStatusMessage(openingStatusMessage);
+			string loadingStatusMessage = string.Format("Loading {0}", this.DisplayName);
 			try {
 				if (_idPathInfo.IsDirectory) {
 					// 1. Get the Mobile Folder 
@@ -149,9 +149,7 @@ namespace iExplorer {
 								string filename = mobileChildInfo.Filename;
 								bool isDirectory = mobileChildInfo.IsDirectory;
 
-								// True here means a matching child already exists, so no new item
-								// is made.
-								bool createNewFSI = false;
+								bool childExists = false;
 								foreach (IEFileSystemItem child in _children) {
 									if (child.FSIType != FSItemType.DevicePath) {
 										continue;
@@ -159,11 +157,11 @@ namespace iExplorer {
 									IEDevicePathFSI fsi = (IEDevicePathFSI)child;
 
 									if (fsi.RelativePath == filename && fsi.IsDirectory == isDirectory) {
-										createNewFSI = true;
+										childExists = true;
 										break;
 									}
 								}
-								if (!createNewFSI) {
+								if (!childExists) {
 									IEDevicePathFSI newFSI = new IEDevicePathFSI(this, mobileChildInfo);
 									newlyAddedChildren.Add(newFSI);
 								}
@@ -183,7 +181,7 @@ namespace iExplorer {
 							});
 
 						}
-						IEBusyStatusManager.RemoveBusyStatusMessage(statusMessage);
+						IEBusyStatusManager.RemoveBusyStatusMessage(loadingStatusMessage);
 					}
 					// Reached even when the folder no longer exists on the device; the children
 					// are then left as they were.
@@ -195,12 +193,12 @@ namespace iExplorer {
 			} catch(Exception e) {
 				Console.WriteLine("Couldn't load children.  " + e.ToString());
 				
-				IEBusyStatusManager.RemoveBusyStatusMessage(statusMessage);
+				IEBusyStatusManager.RemoveBusyStatusMessage(loadingStatusMessage);
 				// Any failure resets the status to NotLoaded, so a later call loads again.
 				_childrenAreLoaded = IEFSIChildrenLoadingStatus.NotLoaded;
 			}
 			// This message and the refresh time are updated on success and on failure.
-			IEBusyStatusManager.RemoveBusyStatusMessage(statusMessage2);
+			IEBusyStatusManager.RemoveBusyStatusMessage(openingStatusMessage);
 			_lastRefreshChildrenDate = DateTime.Now;
 		}
 

@@ -79,12 +79,12 @@ namespace iExplorer
                     };
                     fileDescriptorsList.Add(directoryFD);
 
-                    Delay.VirtualFileDataObject.FileDescriptor playholderFD = new Delay.VirtualFileDataObject.FileDescriptor
+                    Delay.VirtualFileDataObject.FileDescriptor placeholderFD = new Delay.VirtualFileDataObject.FileDescriptor
                     {
                         Name = System.IO.Path.Combine(parentChildPath, IEFileSystemDropWatcher.FSW_DRAG_NAME),
                         StreamContents = childFSI.WriteStream
                     };
-                    fileDescriptorsList.Add(playholderFD);
+                    fileDescriptorsList.Add(placeholderFD);
                 }
             }
 

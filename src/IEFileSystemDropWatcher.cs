@@ -103,11 +103,11 @@ namespace iExplorer
                     if (fsi != null)
                     {
                         // target hashcode matched
-                        string dirWithNoDOToTS = Path.GetDirectoryName(Path.GetDirectoryName(targetPath));
+                        string destinationDir = Path.GetDirectoryName(Path.GetDirectoryName(targetPath));
 
                         // For a marker at "D:\Target\Drop\iedrag.iexplorer-temp", the destination
                         // is "D:\Target".
-                        IELocalFSI destFSI = new IELocalFSI(null, dirWithNoDOToTS, true, true);
+                        IELocalFSI destFSI = new IELocalFSI(null, destinationDir, true, true);
 
                         // Just in case
                         fsi.LoadChildrenIfNeeded();

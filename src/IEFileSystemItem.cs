@@ -398,12 +398,12 @@ namespace iExplorer
             {
                 return "\\";
             }
-            IEFileSystemItem temp = decendant;
+            IEFileSystemItem currentItem = decendant;
             String localPath = "";
-            while (temp != this && temp != null)
+            while (currentItem != this && currentItem != null)
             {
-                localPath = "\\" + temp.DisplayName + localPath;
-                temp = temp.ParentNode;
+                localPath = "\\" + currentItem.DisplayName + localPath;
+                currentItem = currentItem.ParentNode;
             }
             return localPath;
         }
@@ -546,8 +546,8 @@ namespace iExplorer
             // Only keep comparing until we know what the common ancestry is
             for (currentEntryIndex = 1; currentEntryIndex < itemList.Count; currentEntryIndex++)
             {
-                IEFileSystemItem currenItem = itemList[currentEntryIndex];
-                List<IEFileSystemItem> theseAncestor = currenItem.Ancestry();
+                IEFileSystemItem currentItem = itemList[currentEntryIndex];
+                List<IEFileSystemItem> itemAncestry = currentItem.Ancestry();
 
                 // itemIndex 0 is never "/", so this is a guarantee that at least the second
                 // item will compared
@@ -556,16 +556,16 @@ namespace iExplorer
                 // shared ancestry. Example: [Root, Desktop, Foo, Bar] against [Root, Desktop, Bar]
                 // keeps [Root, Desktop].
                 for (ancestorIndex = 0; ancestorIndex < commonAncestry.Count
-                    && ancestorIndex < theseAncestor.Count; ancestorIndex++)
+                    && ancestorIndex < itemAncestry.Count; ancestorIndex++)
                 {
-                    if (commonAncestry[ancestorIndex] != theseAncestor[ancestorIndex])
+                    if (commonAncestry[ancestorIndex] != itemAncestry[ancestorIndex])
                     {
                         break;
                     }
                 }
 
                 // ancestorIndex is the index after the last entry in commonAncestry that is
-                // equal to the corresponding entry in entry in theseAncestor
+                // equal to the corresponding entry in entry in itemAncestry
 
                 // Remove the rest of the entries in commonAncestry, since they're not relevant anymore
                 if (ancestorIndex < commonAncestry.Count)
@@ -1048,7 +1048,7 @@ namespace iExplorer
         {
             // A null list gives an empty result. Paths that don't resolve are dropped, so the
             // result can be shorter than the input and positions need not line up.
-            var pathsArray = new List<IEFileSystemItem>(displayPaths != null ? displayPaths.Count : 0);
+            var foundItems = new List<IEFileSystemItem>(displayPaths != null ? displayPaths.Count : 0);
             if (displayPaths != null)
             {
                 IEFileSystemItem fileSystemItem;
@@ -1057,11 +1057,11 @@ namespace iExplorer
                     fileSystemItem = GetFileSystemItemWithDisplayPath(displayPath);
                     if (fileSystemItem != null)
                     {
-                        pathsArray.Add(fileSystemItem);
+                        foundItems.Add(fileSystemItem);
                     }
                 }
             }
-            return pathsArray;
+            return foundItems;
         }
 
         /*******************************************/
@@ -1178,11 +1178,11 @@ namespace iExplorer
 
             if (IsDirectory)
             {
-                UTF8Encoding uTF8Encoding = new UTF8Encoding();
+                UTF8Encoding utf8 = new UTF8Encoding();
                 // A folder is written as its hash code in decimal UTF-8 text, e.g. "48392011".
                 // FSIWithHashCode(string) turns that text back into the item while it is still
                 // registered.
-                byte[] data = uTF8Encoding.GetBytes(this.GetHashCode().ToString());
+                byte[] data = utf8.GetBytes(this.GetHashCode().ToString());
                 stream.Write(data, 0, data.Length);
             }
             else
@@ -1936,7 +1936,7 @@ namespace iExplorer
         {
             var leafAncestry = leafFSI.Ancestry();
             IEFileSystemItem prevFSI = null;
-            foreach (IEFileSystemItem newParentItem in leafAncestry)
+            foreach (IEFileSystemItem ancestorFSI in leafAncestry)
             {
                 if (prevFSI != null)
                 {
@@ -1944,9 +1944,9 @@ namespace iExplorer
                     {
                         break;
                     }
-                    prevFSI._forwardingFSI = newParentItem;
+                    prevFSI._forwardingFSI = ancestorFSI;
                 }
-                prevFSI = newParentItem;
+                prevFSI = ancestorFSI;
             }
         }
         /*=================================================*/

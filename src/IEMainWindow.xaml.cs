@@ -71,7 +71,7 @@ namespace iExplorer {
         /// <summary>
         /// Unlike InvokeOnActiveOrNow, the action is silently dropped when no window is registered.
         /// </summary>
-        public static void InvokeOnActiveOnNotAtAll(bool performNow, Action anAction) {
+        public static void InvokeOnActiveOrNotAtAll(bool performNow, Action anAction) {
             IEMainWindow activeWindow = IEMainWindow.ActiveWindow;
             if (activeWindow != null) {
                 if (performNow) {

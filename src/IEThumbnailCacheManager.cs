@@ -19,7 +19,7 @@ namespace iExplorer
     /// </summary>
     class IEThumbnailCacheManager
     {
-        private bool b_isPaused;
+        private bool _isPaused;
         private bool _appIsRunning;
 
         private static IEThumbnailCacheManager _sharedInstance;
@@ -43,7 +43,7 @@ namespace iExplorer
         {
             _appIsRunning = true;
             // Starts paused so the first request launches the worker thread.
-            b_isPaused = true;
+            _isPaused = true;
 
             queue = new List<IEFileSystemItem>();
 
@@ -81,7 +81,7 @@ namespace iExplorer
                 }
                 else
                 {
-                    b_isPaused = true;
+                    _isPaused = true;
                 }
             }
 
@@ -90,7 +90,7 @@ namespace iExplorer
 
         private void processQueue()
         {
-            b_isPaused = false;
+            _isPaused = false;
             IEFileSystemItem fsi;
 
             fsi = pullNextFSIOffQueue();
@@ -109,7 +109,7 @@ namespace iExplorer
             // thread. An empty queue was marked under its lock, and another worker may run now.
             if (fsi != null)
             {
-                b_isPaused = true;
+                _isPaused = true;
             }
         }
 
@@ -173,9 +173,9 @@ namespace iExplorer
                 // Checked and cleared under the queue lock, so only one worker is started.
                 lock(queue)
                 {
-                    if (b_isPaused)
+                    if (_isPaused)
                     {
-                        b_isPaused = false;
+                        _isPaused = false;
                         Thread thumbnailProcessingThread = new Thread(this.processQueue);
                         thumbnailProcessingThread.Name = "ThumbnailCacheManagerThread";
                         thumbnailProcessingThread.Start();

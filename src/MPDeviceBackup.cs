@@ -51,7 +51,7 @@ namespace iExplorer
         private Timer _fileModTimer;
 
         /// <summary>
-        /// Created lazily by whichever lookup runs first. The shown code only ever adds entries, so
+        /// Created lazily by whichever lookup runs first. Entries are only ever added, so
         /// an instance lives as long as the process.
         /// </summary>
         private static List<MPDeviceBackup> g_backups;
@@ -206,10 +206,10 @@ namespace iExplorer
 
             // loop thru all directories.   For those that have an ID we're happy with and
             // that have a valid manifest, we'll say we are good
-            foreach(string pathComp in Directory.GetDirectories(basePath)) {
+            foreach(string directoryPath in Directory.GetDirectories(basePath)) {
                 // Directory.GetDirectories already returns paths prefixed with basePath. For an
-                // absolute basePath, pathComp is rooted, so Path.Combine returns it unchanged.
-                string fullPath = Path.Combine(basePath, pathComp);
+                // absolute basePath, directoryPath is rooted, so Path.Combine returns it unchanged.
+                string fullPath = Path.Combine(basePath, directoryPath);
                 if (DeviceIDFromFullPath(fullPath) != null)
                 {
                     // does it have a menifest?
@@ -625,25 +625,25 @@ namespace iExplorer
                 string plistString = plist.GetXMLString();
 
                 StringReader reader = new StringReader(plistString);
-                xdict romData = xdict.open(reader);
-                if (romData == null) {
+                xdict manifestPlist = xdict.open(reader);
+                if (manifestPlist == null) {
                     // fail silently
                 }
                 else
                 {
 
-                    Dictionary<string, object> manifestDict = romData.toDictionary();
+                    Dictionary<string, object> manifestDict = manifestPlist.toDictionary();
 
-                    foreach (KeyValuePair<string, object> kit in manifestDict) 
+                    foreach (KeyValuePair<string, object> entry in manifestDict) 
                     {
-                        if (kit.Key == "Lockdown")
+                        if (entry.Key == "Lockdown")
                         {
                             // If Lockdown is not a dict, the cast throws InvalidCastException,
                             // which the catch below absorbs.
-                            dict target = (dict)kit.Value;
+                            dict lockdown = (dict)entry.Value;
 
-                            string[] keys = target.key;
-                            object[] values = target.Items;
+                            string[] keys = lockdown.key;
+                            object[] values = lockdown.Items;
 
                             // key and Items are read as parallel arrays, so index i in both
                             // belongs to the same entry.
@@ -682,12 +682,12 @@ namespace iExplorer
                                 }
                             }
                         }
-                        else if (kit.Key == "IsEncrypted")
+                        else if (entry.Key == "IsEncrypted")
                         {
                             // Only a true value is recorded. An absent key or a false value keeps
                             // the current value, which starts as false.
-                            pboolean boolThing = kit.Value as pboolean;
-                            if ((boolThing != null) && (boolThing.Value == true)){
+                            pboolean isEncryptedValue = entry.Value as pboolean;
+                            if ((isEncryptedValue != null) && (isEncryptedValue.Value == true)){
                                 _isEncrypted = true;
                             }
                         }
@@ -875,11 +875,11 @@ namespace iExplorer
             string devicePath = Path.Combine(basePath, Path.GetFileName(_fullPath));
 
             // find the database in that path and read it
-            mbdb.MBFileRecord[] fileInfo = mbdb.ReadBackup(devicePath, false,  false);
+            mbdb.MBFileRecord[] records = mbdb.ReadBackup(devicePath, false,  false);
             // The database is read from basePath joined with the backup folder's name, so basePath must be the
             // folder that contains the device folder. A null result means nothing was read, and no
             // field is changed.
-            if (fileInfo == null)
+            if (records == null)
             {
                 return false;
             }
@@ -890,11 +890,11 @@ namespace iExplorer
             List<MPDeviceBackupNode> domainRoots = new List<MPDeviceBackupNode>();
 
             // walk the file list
-            foreach (mbdb.MBFileRecord file in fileInfo)
+            foreach (mbdb.MBFileRecord record in records)
             {
-                // file.key names the stored file directly inside the device folder. Records whose
+                // record.key names the stored file directly inside the device folder. Records whose
                 // file is absent get no node.
-                string LocalFilePath = Path.Combine(devicePath, file.key);
+                string LocalFilePath = Path.Combine(devicePath, record.key);
 
                 // If the file doesn't exist, we're going to skip internally (no records for files
                 // that aren't really there.   But -- we specified NOT to do this in the read, so the
@@ -905,10 +905,10 @@ namespace iExplorer
                 if (File.Exists(LocalFilePath))
                 {
                     // first determine the domain name and related
-                    MPDeviceBackupNode domainRootNode = this.GetDomainRootNode(file.Domain, domainRoots);
+                    MPDeviceBackupNode domainRootNode = this.GetDomainRootNode(record.Domain, domainRoots);
 
                     // then build up the tree, adding a file node at the correct point in the tree
-                    domainRootNode.AddFileChildWithPath(file.Path, LocalFilePath);
+                    domainRootNode.AddFileChildWithPath(record.Path, LocalFilePath);
 
                 }       // file doesn't exist on disk
             }           // each file in the backup
@@ -953,26 +953,26 @@ namespace iExplorer
                         return false;
                     }
                     StringReader reader = new StringReader(plistString);
-                    xdict romData = xdict.open(reader);
+                    xdict manifestPlist = xdict.open(reader);
 
                     // An unreadable manifest still lets the tree be stored, and the method returns
                     // true with the device fields unchanged.
-                    if (romData == null) {
+                    if (manifestPlist == null) {
                         // fail silently
                     }
                     else
                     {
 
-                        Dictionary<string, object> manifestDict = romData.toDictionary();
+                        Dictionary<string, object> manifestDict = manifestPlist.toDictionary();
 
-                        foreach (KeyValuePair<string, object> kit in manifestDict) 
+                        foreach (KeyValuePair<string, object> entry in manifestDict) 
                         {
-                            if (kit.Key == "Lockdown")
+                            if (entry.Key == "Lockdown")
                             {
-                                dict target = (dict)kit.Value;
+                                dict lockdown = (dict)entry.Value;
 
-                                string[] keys = target.key;
-                                object[] values = target.Items;
+                                string[] keys = lockdown.key;
+                                object[] values = lockdown.Items;
 
                                 for (int i = 0; i < keys.Length; i++)
                                 {
@@ -1324,19 +1324,19 @@ namespace iExplorer
             _basePath = basePath;
 
             // kick off a background sync
-            System.Threading.Thread process;
+            System.Threading.Thread thread;
             // The thread is a foreground thread, as IsBackground defaults to false, so the process
             // stays alive until the work finishes.
             if (doBackup)
             {
-                process = new System.Threading.Thread(_BackgroundBackupAndParse);
+                thread = new System.Threading.Thread(_BackgroundBackupAndParse);
             }
             else
             {
-                process = new System.Threading.Thread(_BackgroundParse);
+                thread = new System.Threading.Thread(_BackgroundParse);
             }
-            process.Name = "BackupsParseThread";
-            process.Start();
+            thread.Name = "BackupsParseThread";
+            thread.Start();
         }
 
 

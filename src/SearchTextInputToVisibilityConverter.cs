@@ -12,10 +12,10 @@ namespace iExplorer
             // the test and leaves the element Visible.
             if (values[0] is bool && values[1] is bool)
             {
-                bool searchEnabled = (bool)values[0] == false;
-                bool textIsEmpty = (bool)values[1] == true;
+                bool hasText = (bool)values[0] == false;
+                bool isFocused = (bool)values[1];
                 // Collapsed when values[0] is false or values[1] is true.
-                if (textIsEmpty || searchEnabled)
+                if (isFocused || hasText)
                 {
                     return Visibility.Collapsed;
                 }

@@ -488,7 +488,7 @@ namespace iExplorer.Actions
             {
                 // Counts subactions with b_isFinished set, e.g. a delete of 4 items with 3 removed
                 // so far gives 3.
-                int zillionCounter = 0;
+                int finishedCount = 0;
 
                 if (_subActions != null)
                 {
@@ -496,12 +496,12 @@ namespace iExplorer.Actions
                     {
                         if (action.b_isFinished)
                         {
-                            zillionCounter++;
+                            finishedCount++;
                         }
                     }
                 }
 
-                return zillionCounter;
+                return finishedCount;
             }
         }
 
@@ -684,10 +684,10 @@ namespace iExplorer.Actions
                     fsList.Add(this.SourceFSI);
                 }
 
-                int zillionCounter = 0;
+                int itemIndex = 0;
                 foreach (IEFileSystemItem fsItem in fsList)
                 {
-                    if (zillionCounter == fsList.Count - 1)
+                    if (itemIndex == fsList.Count - 1)
                     {
                         sb.Append(fsItem.DisplayName);
                     }
@@ -695,7 +695,7 @@ namespace iExplorer.Actions
                     {
                         sb.AppendLine(fsItem.DisplayName);
                     }
-                    zillionCounter++;
+                    itemIndex++;
                 }
                 
                 // New name: Don't display code.  i.e. we don't have a valid new name

@@ -141,17 +141,17 @@ namespace iExplorer.Backup_Management
             // we're going to do this the long way -- basically helper children while we go, if that's possible
             // look at the oldest ancestor, and see if we already have one there if not, create it
             string oldRootName = ancestors[0];
-            MPDeviceBackupNode retVal = null;
+            MPDeviceBackupNode childNode = null;
             foreach (MPDeviceBackupNode child in this._children)
             {
                 if (child.Name == oldRootName)
                 {
-                    retVal = child;
+                    childNode = child;
                     break;
                 }
             }
 
-            if (retVal == null) 
+            if (childNode == null) 
             {
                 // For example, "Library/Prefs/x.plist" makes "Library" and "Prefs" folder nodes
                 // and "x.plist" a file node holding localFilePath.
@@ -161,15 +161,15 @@ namespace iExplorer.Backup_Management
                     if (newIsFolder == false) {
                         localPath = localFilePath;
                     }
-                    retVal = new MPDeviceBackupNode(this._domainName, oldRootName, newIsFolder, localPath);
-                    this._children.Add(retVal);
+                    childNode = new MPDeviceBackupNode(this._domainName, oldRootName, newIsFolder, localPath);
+                    this._children.Add(childNode);
                 }
             }
-            if (retVal != null) {
+            if (childNode != null) {
                 // while ancestors still has depth, we need to keep adding
                 if (ancestors.Count > 1) {
                     ancestors.RemoveAt(0);          // trim off old root
-                    retVal._AddChildForParents(ancestors, localFilePath);
+                    childNode._AddChildForParents(ancestors, localFilePath);
                 }
             }
         }			// _AddChildForParents

@@ -15,7 +15,7 @@ namespace  iExplorer.Device_Manager
 	internal class IEClassicDeviceManager
 	{
 		const String ITUNES_LIBRARY_ITDB_PATH = @"iPod_Control\iTunes\iTunes Library.itlp\Library.itdb"; 
-		const String ITUNES_DIRECTORORY_PATH = @"iPod_Control\iTunes";
+		const String ITUNES_DIRECTORY_PATH = @"iPod_Control\iTunes";
 
 		const String ITUNES_PREFS_PATH_ON_DEVICE = @"iPod_Control\iTunes\iTunesPrefs";
 
@@ -102,7 +102,7 @@ namespace  iExplorer.Device_Manager
                 if (di.IsReady && di.DriveType == DriveType.Removable && !ConnectedClassicDeviceDrives.Contains(pathName) )
 				{
 
-					String checkForPath = System.IO.Path.Combine(di.RootDirectory.ToString(), ITUNES_DIRECTORORY_PATH);
+					String checkForPath = System.IO.Path.Combine(di.RootDirectory.ToString(), ITUNES_DIRECTORY_PATH);
 					if (Directory.Exists(checkForPath))
 					{
 						// Recorded here, before the UI work runs, so the next scan skips this

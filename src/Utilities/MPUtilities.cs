@@ -639,15 +639,15 @@ namespace iExplorer.Utilities
         {
             // Unlike the removal variant, this keeps the length: "a/b" gives "a_b". Null passes
             // through.
-            string path = fileName;
+            string cleanedName = fileName;
 
             if (fileName != null)
             {
                 char[] invalidList = Path.GetInvalidFileNameChars();
                 foreach (char invalidChar in invalidList)
-                    path = path.Replace(invalidChar, '_');
+                    cleanedName = cleanedName.Replace(invalidChar, '_');
             }
-            return path;
+            return cleanedName;
         }
 
         /// <summary>
@@ -742,7 +742,7 @@ namespace iExplorer.Utilities
                 {
                     // try to use the filename that was passed in
                     tempFilePath = System.IO.Path.Combine(tempPath, newFileName);
-                    string actualTemptFilePath = tempFilePath;
+                    string requestedFilePath = tempFilePath;
 
                     // increment until no collision
                     int i = 0;
@@ -751,8 +751,8 @@ namespace iExplorer.Utilities
                     while (System.IO.File.Exists(tempFilePath))
                     {
                         ++i;
-                        string extension = System.IO.Path.GetExtension(actualTemptFilePath);
-                        string name = System.IO.Path.GetFileNameWithoutExtension(actualTemptFilePath);
+                        string extension = System.IO.Path.GetExtension(requestedFilePath);
+                        string name = System.IO.Path.GetFileNameWithoutExtension(requestedFilePath);
                         tempFilePath = string.Format("{0} ({1}){2}", name, i, extension);
                         tempFilePath = System.IO.Path.Combine(tempPath, tempFilePath);
                     }
@@ -917,12 +917,12 @@ namespace iExplorer.Utilities
             System.Diagnostics.Process.Start(url);
         }
 
-        internal static void OpenInWindowsExplorerThreadStart(object p)
+        internal static void OpenInWindowsExplorerThreadStart(object pathArg)
         {
-            string path = p as string;
-            System.Diagnostics.Process p1 = new System.Diagnostics.Process();
-            p1.StartInfo.FileName = path;
-            p1.Start();
+            string path = pathArg as string;
+            System.Diagnostics.Process process = new System.Diagnostics.Process();
+            process.StartInfo.FileName = path;
+            process.Start();
         }
 
         /// <summary>
@@ -973,34 +973,34 @@ namespace iExplorer.Utilities
         /// <summary>
         /// Null or DBNull gives 0. Text that is not a plain number is cut at the first '-':
         /// "123-456" gives 123, and "-5x" gives 0. Without a '-', Remove throws and the exception
-        /// is logged. 0 then comes back, since a failed TryParse leaves y at 0.
+        /// is logged. 0 then comes back, since a failed TryParse leaves value at 0.
         /// </summary>
-        internal static long PolishRawSQLLong(object x)
+        internal static long PolishRawSQLLong(object rawValue)
         {
-            if (x == null || x == DBNull.Value)
+            if (rawValue == null || rawValue == DBNull.Value)
             {
                 return 0;
             }
-            long y = 0;
+            long value = 0;
             try
             {
-                if (Int64.TryParse(x.ToString(), out y))
+                if (Int64.TryParse(rawValue.ToString(), out value))
                 {
-                    return y;
+                    return value;
                 }
                 else
                 {
-                    string str = x.ToString();
-                    if (Int64.TryParse(str.Remove(str.IndexOf("-")), out y))
+                    string str = rawValue.ToString();
+                    if (Int64.TryParse(str.Remove(str.IndexOf("-")), out value))
                     {
-                        return y;
+                        return value;
                     }
                 }
             }
             catch (Exception ex)
             {
                 LogViewer.LogException(ex);
-                return y;
+                return value;
             }
             return 0;
         }
@@ -1037,18 +1037,18 @@ namespace iExplorer.Utilities
         /// </summary>
         internal static string ValueForKeyInDict(string key, dict dict)
         {
-            int i = -1;
-            for (int number = 0; number <= dict.key.Length - 1; number++)
+            int foundIndex = -1;
+            for (int index = 0; index <= dict.key.Length - 1; index++)
             {
-                if (key == dict.key[number])
+                if (key == dict.key[index])
                 {
-                    i = number;
+                    foundIndex = index;
                     break;
                 }
             }
-            if (i >= 0)
+            if (foundIndex >= 0)
             {
-                return dict.Items[i].ToString();
+                return dict.Items[foundIndex].ToString();
             }
             else
             {
